@@ -1,0 +1,402 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.Threading;
+using System.Collections;
+using DriverTransport;
+
+namespace FenvoTro
+{
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single,
+    /* Reentrant is needed as CompleteProcess is called from a callback from
+     * process creation notification which is still processing. */
+    ConcurrencyMode = ConcurrencyMode.Reentrant)]
+    public class DriverCommunicationService : IDriverCommunicationService, IDisposable
+    {
+        public DriverCommunicationService()
+        {
+            DeveloperLog.LogInfo("DriverCommunicationService ctor.");
+        }
+
+        private static Object lockObject = new Object();
+        public bool Connect(int threads)
+        {
+            bool success = false;
+
+            try
+            {
+                DeveloperLog.LogDebug("Connected request from client. Threads: {0}", threads);
+
+                callback = OperationContext.Current;
+                processCreationCtxs = new List<ProcessCreationCtx>();
+
+                numberOfThreads = threads - 1;
+
+                try
+                {
+                    driverComm = DriverCommunication.GetInstance(threads);
+                    connected = true;
+
+                    OperationContext.Current.Channel.Faulted += new System.EventHandler(ChannelHandler);
+                    OperationContext.Current.Channel.Closed += new System.EventHandler(ChannelHandler);
+                }
+                catch (DriverCommunicationException ex)
+                {
+                    DeveloperLog.LogError("Failed to connect to driver. Exception: " + ex.Message);
+                    success = false;
+                    return success;
+                }
+
+                worker = new ThreadDetails[numberOfThreads + 1];
+                for (Int32 i = 0; i <= numberOfThreads; i++)
+                {
+                    worker[i] = new ThreadDetails();
+                }
+
+                disconnectThread = new Thread(ThreadFunction);
+                stopped = false;
+                disconnectThread.Name = "CommandLogger";
+                disconnectThread.IsBackground = true;
+                disconnectThread.Priority = ThreadPriority.AboveNormal;
+                disconnectThread.Start();
+
+                // Make sure that we trigger a fake protection request in order to initialize all pending IO requests
+                // have to be done just one time after all threads have been created in order to trigger very first IO irp in kernel.
+                driverComm.SendProtectionRequest(Process.GetProcessesByName("explorer").First<Process>(), Process.GetCurrentProcess());
+
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                DeveloperLog.LogError("Failed to connect. Exception: " + ex.Message + ". Stack trace: " + ex.StackTrace);
+                success = false;
+            }
+
+            return success;
+        }
+
+        private void ThreadFunction()
+        {
+            try
+            {
+                ThreadDetails tCtx = null;
+                DeveloperLog.LogDebug("ThreadFunction()");
+
+                while (!stopped)
+                {
+                    // Select one free worker thread
+                    tCtx = null;
+                    for (int i = 0; i <= numberOfThreads; i++)
+                    {
+                        if (worker[i].Used == false)
+                        {
+                            tCtx = worker[i];
+                            break;
+                        }
+                    }
+
+                    if (tCtx == null)
+                    {
+                        DeveloperLog.LogInfo("We hit max number of worker threads in parallel, waiting for at least one request to be done");
+                    }
+                    else
+                    {
+                        tCtx.Used = true;
+                        tCtx.DriverComm = driverComm;
+                        /* Handle process creation in own thread */
+                        ThreadPool.QueueUserWorkItem(this.HandleSingleProcess, tCtx);
+
+                        /*
+                         * Start a driver read as fast as possible and not wait for the above
+                         * process creation to complete
+                         */
+                        BeginWaitForDriverEvent();
+                    }
+
+                    List<ManualResetEvent> doneEvents = new List<ManualResetEvent>();
+                    for (int i = 0; i <= numberOfThreads; i++)
+                    {
+                        if (worker[i].Used == true)
+                        {
+                            doneEvents.Add(worker[i].DoneEvent);
+                        }
+                    }
+
+                    if(doneEvents.Count == numberOfThreads)
+                    {
+                        var events = doneEvents.ToArray();
+                        WaitHandle.WaitAny(events);
+                    }
+                }
+
+                // Stop threads
+                Disconnect();
+
+                DeveloperLog.LogDebug("ThreadFunction leaving...");
+            }
+            catch (Exception ex)
+            {
+                DeveloperLog.LogError("Failed in main loop. Exception: " + ex.Message + ". Stack trace: " + ex.StackTrace);
+            }
+        }
+
+        public void BeginWaitForDriverEvent()
+        {
+            try
+            {
+                driverComm.SendRequestMessage();
+            }
+            catch (DriverCommunicationException ex)
+            {
+                DeveloperLog.LogError(string.Format("Failed wait for response. HResult: 0x{0:X0}", ex.HResult));
+
+                if (ex.HResult == unchecked((int)0x80070006))
+                {
+                    Disconnect();
+                    DeveloperLog.LogError("Failed wait for response. Exception: " + ex.Message + ". Stack trace: " + ex.StackTrace);
+                }
+            }
+        }
+
+        public void HandleSingleProcess(Object threadContext)
+        {
+            DriverCommunication driverComm = null;
+            Int32 pid = 0;
+            String processName = string.Empty;
+            String processPath = string.Empty;
+            String cmdLine = string.Empty;
+            Int64 parentProcessFileSize = 0;
+            Int32 parentPid = 0;
+            String parentProcessPath = string.Empty;
+            String parentProcessName = string.Empty;
+            DriverResponse driverResponse = null;
+
+            try
+            {
+                ThreadDetails tCtx = (ThreadDetails)threadContext;
+
+                driverComm = tCtx.DriverComm;
+
+                tCtx.StartedEvent.Set();
+
+                try
+                {
+                    driverResponse = driverComm.WaitForResponse();
+                }
+                catch (DriverCommunicationException ex)
+                {
+                    DeveloperLog.LogError(string.Format("Failed wait for response. HResult: 0x{0:X0}", ex.HResult));
+                }
+
+                if (driverResponse != null)
+                {
+                    driverResponse.ReadResponse(out pid, out processName, out processPath, out cmdLine, out parentPid, out parentProcessName, out parentProcessPath, out parentProcessFileSize);
+
+                    if (processPath.StartsWith(@"\Device\HarddiskVolume"))
+                    {
+                        processPath = processPath.Replace(@"\Device\HarddiskVolume2", System.Environment.GetEnvironmentVariable("SystemDrive"));
+                    }
+
+                    using (ProcessCreationCtx procCtx = new ProcessCreationCtx())
+                    {
+                        procCtx.Id = driverResponse.Id;
+
+                        procCtx.Info.ProcessId = pid;
+                        procCtx.Info.ProcessName = processName;
+                        procCtx.Info.ProcessPath = processPath;
+                        procCtx.Info.ProcessCommandLine = cmdLine;
+                        procCtx.Info.ProcessFileSize = parentProcessFileSize;
+                        if (File.Exists(processPath))
+                        {
+                            procCtx.Info.ProcessHash = Crypto.GetSHA256(processPath);
+                            if (procCtx.Info.ProcessFileSize == 0)
+                            {
+                                procCtx.Info.ProcessFileSize = new FileInfo(processPath).Length;
+                            }
+                        }
+                        procCtx.Info.ParentProcessId = parentPid;
+                        procCtx.Info.ParentProcessPath = parentProcessPath;
+                        procCtx.Info.ParentProcessName = parentProcessName;
+
+                        lock (lockObject)
+                        {
+                            this.processCreationCtxs.Add(procCtx);
+                        }
+
+                        IHandleProcessCallback callback = this.callback.GetCallbackChannel<IHandleProcessCallback>();
+                        if (this.callback.Channel.State == CommunicationState.Opened && connected)
+                        {
+                            callback.OnProcessCreation(procCtx);
+                        }
+                        else
+                        {
+                            DeveloperLog.LogError("GUI not available, state: {0}", this.callback.Channel.State);
+                            procCtx.Allowed = true;
+                        }
+
+                        if (connected)
+                        {
+                            procCtx.Handle.WaitOne();
+
+                            // Remove process before going out of scope, in order to cleanup context
+                            lock (lockObject)
+                            {
+                                this.processCreationCtxs.Remove(procCtx);
+                            }
+                        }
+                        else
+                        {
+                            procCtx.Allowed = true;
+                        }
+
+                        try
+                        {
+                            driverResponse.ReplyToDriver(procCtx.Allowed);
+                        }
+                        catch (DriverCommunicationException ex)
+                        {
+                            DeveloperLog.LogError("Failed to reply to driver. HResult: 0x{0:X0}", ex.HResult);
+                        }
+                    }
+                }
+
+                tCtx.Used = false;
+                tCtx.DoneEvent.Set();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                GC.Collect();
+            }
+            catch (Exception ex)
+            {
+                DeveloperLog.LogError("Error in HandlePendingCreations. Exception: " + ex.Message + ". Stack trace: " + ex.StackTrace);
+            }
+        }
+
+        public void Disconnect()
+        {
+            Int32 i = 0;
+            Int32 max = 0;
+
+            try
+            {
+
+                if (!connected)
+                    return;
+
+                DeveloperLog.LogDebug("Disconnect()");
+
+                stopped = true;
+                connected = false;
+
+                /* Cancel current pending IO if any */
+                driverComm.CancelIo();
+
+                /* Wait for all threads to complete */
+                max = numberOfThreads;
+                for (i = 0; i <= max; i++)
+                {
+                    if (worker[i].Used)
+                    {
+                        if (!worker[i].DoneEvent.WaitOne(200))
+                        {
+                            DeveloperLog.LogDebug("*** WaitOne() failed on thread: #{0}", i);
+                        }
+                    }
+                }
+
+                driverComm.Dispose();
+                driverComm = null;
+
+                disconnectThread.Join();
+
+                DeveloperLog.LogDebug("Done!");
+            }
+            catch (Exception ex)
+            {
+                DeveloperLog.LogError("Failed to Disconnect(). Exception:" + ex.Message + ". Stack trace: " + ex.StackTrace);
+            }
+        }
+
+        public void CompleteProcess(UInt64 ctxId, bool allow)
+        {
+            ProcessCreationCtx procCtx = null;
+
+            try
+            {
+                lock (lockObject)
+                {
+                    procCtx = this.processCreationCtxs.Find(p => p.Id == ctxId);
+                    if (procCtx != null)
+                    {
+                        procCtx.Allowed = allow;
+                        procCtx.Handle.Set();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                DeveloperLog.LogError("Failed to CompleteProcess. Exception: " + ex.Message + ". Stack trace: " + ex.StackTrace);
+            }
+        }
+
+        private void ChannelHandler(object sender, EventArgs e)
+        {
+            try
+            {
+                DeveloperLog.LogDebug("ChannelHandler()");
+                IContextChannel channel = sender as IContextChannel;
+                channel.Faulted -= new System.EventHandler(ChannelHandler);
+                channel.Closed -= new System.EventHandler(ChannelHandler);
+
+                if (connected)
+                {
+                    Disconnect();
+                }
+            }
+            catch (Exception ex)
+            {
+                DeveloperLog.LogError("Failed to ChannelHandler. Exception: " + ex.Message + ". Stack trace: " + ex.StackTrace);
+            }
+        }
+
+        #region IDisposable functions
+
+        /* Public implementation of Dispose pattern callable by consumers. */
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /* Protected implementation of Dispose pattern. */
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposed)
+                return;
+
+            Disconnect();
+            disposed = true;
+        }
+
+        ~DriverCommunicationService()
+        {
+            Dispose(false);
+        }
+
+        #endregion
+
+        private DriverCommunication driverComm = null;
+        private Boolean connected;
+        private ThreadDetails[] worker;
+        private Int32 numberOfThreads;
+        private Thread disconnectThread;
+        private Boolean stopped;
+        private List<ProcessCreationCtx> processCreationCtxs;
+        private OperationContext callback;
+        private bool disposed = false;
+    }
+}
