@@ -126,7 +126,7 @@ namespace FenvoTro
                         }
                     }
 
-                    if(doneEvents.Count == numberOfThreads)
+                    if(doneEvents.Count == numberOfThreads + 1)
                     {
                         var events = doneEvents.ToArray();
                         WaitHandle.WaitAny(events);
@@ -264,8 +264,8 @@ namespace FenvoTro
                     }
                 }
 
-                tCtx.Used = false;
                 tCtx.DoneEvent.Set();
+                tCtx.Used = false;
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
                 GC.Collect();

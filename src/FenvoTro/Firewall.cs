@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Microsoft.VisualBasic;
 using NetFwTypeLib;
 
 namespace FenvoTro
@@ -26,7 +27,7 @@ namespace FenvoTro
 
                 bool RuleFoundBlock = false;
 
-                INetFwPolicy2 firewallPolicy  = (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+                INetFwPolicy2 firewallPolicy  = (INetFwPolicy2)Interaction.CreateObject("HNetCfg.FwPolicy2");
                 string ruleName = @"BrasaVik Automatic Blocking Rule " + processPath;
                 NET_FW_PROFILE_TYPE2_ profile = NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_ALL;
                 ProtocolType protocol = ProtocolType.Any;
@@ -56,7 +57,7 @@ namespace FenvoTro
 
                 if ((FirewallStatus == 1) || (FirewallStatus == 3))
                 {
-                    INetFwRule inboundFirewallRule = (INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+                    INetFwRule inboundFirewallRule = (INetFwRule)Interaction.CreateObject("HNetCfg.FWRule");
                     inboundFirewallRule.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN;
                     inboundFirewallRule.Action = NET_FW_ACTION_.NET_FW_ACTION_BLOCK;
                     inboundFirewallRule.Name = ruleName;
@@ -74,7 +75,7 @@ namespace FenvoTro
 
                 if ((FirewallStatus == 2) || (FirewallStatus == 3))
                 {
-                    INetFwRule outboundFirewallRule = (INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+                    INetFwRule outboundFirewallRule = (INetFwRule)Interaction.CreateObject("HNetCfg.FWRule");
                     outboundFirewallRule.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_OUT;
                     outboundFirewallRule.Action = NET_FW_ACTION_.NET_FW_ACTION_BLOCK;
                     outboundFirewallRule.Name = ruleName;
@@ -104,7 +105,7 @@ namespace FenvoTro
         {
             try
             {
-                INetFwPolicy2 firewallPolicy = (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+                INetFwPolicy2 firewallPolicy = (INetFwPolicy2)Interaction.CreateObject("HNetCfg.FwPolicy2");
                 string ruleName = @"BrasaVik Automatic Blocking Rule " + processPath;
                 NET_FW_PROFILE_TYPE2_ profile = NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_ALL;
                 ProtocolType protocol = ProtocolType.Any;
@@ -144,7 +145,7 @@ namespace FenvoTro
         {
             try
             {
-                INetFwPolicy2 firewallPolicy = (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+                INetFwPolicy2 firewallPolicy = (INetFwPolicy2)Interaction.CreateObject("HNetCfg.FwPolicy2");
                 string ruleName = @"BrasaVik Automatic Blocking Rule";
                 NET_FW_PROFILE_TYPE2_ profile = NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_ALL;
                 ProtocolType protocol = ProtocolType.Any;
@@ -157,7 +158,7 @@ namespace FenvoTro
                         {
                             if ((rule.Profiles == (int)profile) && (rule.Protocol == (int)protocol))
                             {
-                                if (!System.IO.File.Exists(rule.Name.Replace(ruleName, null)))
+                                if (!System.IO.File.Exists(rule.Name.Replace(ruleName, null).TrimStart()))
                                 {
                                     firewallPolicy.Rules.Remove(rule.Name);
                                 }
@@ -183,7 +184,7 @@ namespace FenvoTro
         {
             try
             {
-                INetFwPolicy2 firewallPolicy = (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+                INetFwPolicy2 firewallPolicy = (INetFwPolicy2)Interaction.CreateObject("HNetCfg.FwPolicy2");
                 string ruleName = @"BrasaVik Automatic Blocking Rule";
                 NET_FW_PROFILE_TYPE2_ profile = NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_ALL;
                 ProtocolType protocol = ProtocolType.Any;

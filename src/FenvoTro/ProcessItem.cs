@@ -172,6 +172,42 @@ namespace FenvoTro
             private set { this._ScanResult = value; }
         }//ScanResult
 
+        private DateTime _VTScanDate;
+
+        [DataMember]
+        public DateTime VTScanDate
+        {
+            get { return this._VTScanDate; }
+            protected internal set { this._VTScanDate = value; }
+        }//VTScanDate
+
+        private int _VTThreatsDetected;
+
+        [DataMember]
+        public int VTThreatsDetected
+        {
+            get { return this._VTThreatsDetected; }
+            protected internal set { this._VTThreatsDetected = value; }
+        }//VTThreatsDetected
+
+        private int _VTEngineCount;
+
+        [DataMember]
+        public int VTEngineCount
+        {
+            get { return this._VTEngineCount; }
+            protected internal set { this._VTEngineCount = value; }
+        }//VTEngineCount
+
+        private int _VTFalsePositives;
+
+        [DataMember]
+        public int VTFalsePositives
+        {
+            get { return this._VTFalsePositives; }
+            protected internal set { this._VTFalsePositives = value; }
+        }//VTFalsePositives
+
         private double _VoodooAiComposite;
         [DataMember]
         public double VoodooAiComposite
@@ -345,6 +381,16 @@ namespace FenvoTro
             this.UserWebApp = _UserWebApp;
             this.VulnerableApp = _VulnerableApp;
             this.UserVulnerableApp = _UserVulnerableApp;
+        }
+
+        //Constructor with the scan values of a snapshot
+        public ProcessItem(DateTime _TimeStamp, string _User, string _Action, int _FileType, uint _processID, string _processName, string _processPath, string _processHash, string _processPublisher, string _commandLine, ulong _fileSize, uint _parentProcessId, string _parentProcessName, string _parentProcessPath, int _UserManuallyAllowed, int _UserFalsePositive, int _scanResult, DateTime _VTScanDate, int _VTThreatsDetected, int _VTEngineCount, int _VTFalsePositives, double _VoodooAiComposite)
+            : this(_TimeStamp, _User, _Action, _FileType, (int)_processID, _processName, _processPath, _processHash, _processPublisher, _commandLine, (long)_fileSize, (int)_parentProcessId, _parentProcessName, _parentProcessPath, _UserManuallyAllowed, _UserFalsePositive, _scanResult, _VoodooAiComposite, 0, 0, null, 0, 0, 0, 0)
+        {
+            this.VTScanDate = _VTScanDate;
+            this.VTThreatsDetected = _VTThreatsDetected;
+            this.VTEngineCount = _VTEngineCount;
+            this.VTFalsePositives = _VTFalsePositives;
         }
 
         // Public implementation of Dispose pattern callable by consumers.

@@ -66,7 +66,7 @@ namespace FenvoTro {
             param.Value = data;
         }
 
-        internal static void SetDatetimeTypeCommandParameters(SQLiteCommand command, string parameterName, DateTime data) {
+        internal static void SetDateTimeTypeCommandParameters(SQLiteCommand command, string parameterName, DateTime data) {
             var param = command.Parameters.Add(parameterName, DbType.DateTime);
             param.Value = data;
         }

@@ -1,0 +1,69 @@
+using System;
+using System.Data.SQLite;
+using System.Linq;
+using FenvoTro;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class SnapShotStorageTests
+    {
+        private static ProcessItem Item(string path, string hash, int scanResult, DateTime vtScanDate)
+        {
+            return new ProcessItem(DateTime.Now, "alice", "Allowed", 1, 10u, "tool.exe", path, hash, "Publisher Ltd", "tool.exe -q", 1234ul, 5u,
+                "parent.exe", @"c:\parent\parent.exe", 1, 1, scanResult, vtScanDate, 3, 70, 2, 0.25);
+        }
+
+        [Fact]
+        public void SnapshotStoreKeepsEveryFieldAndItsScanResults()
+        {
+            string file = TestFiles.NewPath("snapshot.dat");
+            using (var connection = Storage.GetConnection(file))
+            using (var command = new SQLiteCommand(SnapShotStorage.CreateTable, connection))
+            {
+                command.ExecuteNonQuery();
+            }
+            var store = new SnapShotStorage(file);
+            var vtDate = new DateTime(2026, 3, 4, 5, 6, 7);
+            ProcessItem first = Item(@"c:\apps\tool.exe", "aa11", 2, vtDate);
+            ProcessItem second = Item(@"c:\apps\other.exe", "bb22", 0, vtDate);
+
+            Assert.True(store.AddProcess(first));
+            Assert.True(store.AddProcess(second));
+            Assert.True(store.DoesProcessExists(first));
+            Assert.False(store.DoesProcessExists(Item(@"c:\apps\tool.exe", "cc33", 2, vtDate)));
+
+            var all = store.GetAllProcess();
+            Assert.Equal(2, all.Count);
+            ProcessItem read = all.Single(p => p.ProcessPath == first.ProcessPath);
+            Assert.Equal(first.User, read.User);
+            Assert.Equal(first.Action, read.Action);
+            Assert.Equal(first.FileType, read.FileType);
+            Assert.Equal(first.ProcessName, read.ProcessName);
+            Assert.Equal(first.ProcessHash, read.ProcessHash);
+            Assert.Equal(first.ProcessPublisher, read.ProcessPublisher);
+            Assert.Equal((string)first.CommandLine, (string)read.CommandLine);
+            Assert.Equal(1234L, read.FileSize);
+            Assert.Equal(first.ParentProcessName, read.ParentProcessName);
+            Assert.Equal(first.ParentProcessPath, read.ParentProcessPath);
+            Assert.Equal(1, read.UserManuallyAllowed);
+            Assert.Equal(1, read.UserFalsePositive);
+            Assert.Equal(2, read.ScanResult);
+            Assert.Equal(vtDate, read.VTScanDate);
+            Assert.Equal(3, read.VTThreatsDetected);
+            Assert.Equal(70, read.VTEngineCount);
+            Assert.Equal(2, read.VTFalsePositives);
+            Assert.Equal(0.25, read.VoodooAiComposite);
+
+            Assert.Equal(true, store.UpdateScanResult(Item(first.ProcessPath, first.ProcessHash, 4, vtDate)));
+            Assert.Equal(4, store.GetScanResult(first));
+
+            store.RemoveProcess(first);
+            Assert.False(store.DoesProcessExists(first));
+            Assert.True(store.DoesProcessExists(second));
+
+            store.ClearAll();
+            Assert.Empty(store.GetAllProcess());
+        }
+    }
+}
