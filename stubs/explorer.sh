@@ -5,4 +5,4 @@
 # file, so this runs a copy of sleep named explorer.
 dir=$(mktemp -d)
 cp "$(command -v sleep)" "$dir/explorer"
-exec "$dir/explorer" infinity
+PATH="$dir:$PATH" exec explorer infinity
