@@ -12,7 +12,7 @@ static class ProcessTracker
     public static bool IsActive = false;
 
     //  System Drive
-    public static string SystemDriveRoot = Path.GetPathRoot(Environment.SystemDirectory).ToLower() + "";
+    public static string SystemDriveRoot = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar).ToLower() + "";
 
     //  Convenience System Paths
     public static string DefaultLabel = @"SYSNATIVE";
@@ -23,11 +23,11 @@ static class ProcessTracker
     public static string ErrorPrefixText = @"Program Files (x86)";
 
     //  Whitelist app file that is stored on disk
-    public static string WhitelistPath = StoragePaths.GetConfigDirectory();
+    public static string WhitelistPath = Paths.Settings;
     public static WhitelistStorage WhitelistStore = new WhitelistStorage(WhitelistPath);
 
     //  Notification Log Entry Data file that is stored on disk
-    public static string UserLogPath = StoragePaths.GetDataDirectory();
+    public static string UserLogPath = Paths.UserLog;
     public static UserLogStorage UserLogStore = new UserLogStorage(UserLogPath);
 
     // Notification Log Entries

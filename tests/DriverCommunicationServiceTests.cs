@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.ServiceModel;
 using System.Threading;
+using System.Transactions;
 using DriverTransport;
 using log4net;
 using log4net.Appender;
@@ -54,6 +55,9 @@ namespace Security.Tests
         {
             host.Abort();
             Process.GetProcessById(shellId).Kill();
+            // Mono's WCF leaves an ambient transaction on the thread that opens a host or a channel;
+            // the SQLite connections that later tests open on this thread would enlist in it.
+            Transaction.Current = null;
         }
 
         private class Client : IHandleProcessCallback

@@ -19,3 +19,16 @@ namespace Security.Tests
         }
     }
 }
+
+namespace Security.Tests
+{
+    internal static class Items
+    {
+        /// <summary>A whitelist item with a distinct value in every field.</summary>
+        public static FenvoTro.ProcessItem New(string path, string hash, int scanResult = 1, int manuallyAllowed = 1)
+        {
+            return new FenvoTro.ProcessItem(new System.DateTime(2026, 5, 6, 7, 8, 9), "alice", "Blocked", 3, 4242, "tool.exe", path, hash, "Publisher Ltd",
+                "tool.exe -q", 1234, 7, "parent.exe", @"c:\parent\parent.exe", manuallyAllowed, 1, scanResult, 0.75, 5, 3, "Tool", 1, 1, 1, 1);
+        }
+    }
+}

@@ -102,8 +102,8 @@ namespace FenvoTro
                                                                 @UserVulnerableApp)");
 
                         Storage.SetDateTimeTypeCommandParameters(command, "@EventTime", item.TimeStamp);
-                        Storage.SetStringTypeCommandParameters(command, "@ActionType", item.User);
-                        Storage.SetStringTypeCommandParameters(command, "@UserName", item.Action);
+                        Storage.SetStringTypeCommandParameters(command, "@ActionType", item.Action);
+                        Storage.SetStringTypeCommandParameters(command, "@UserName", item.User);
                         Storage.SetIntTypeCommandParameters(command, "@FileType", item.FileType);
                         Storage.SetStringTypeCommandParameters(command, "@ProcessName", item.ProcessName);
                         Storage.SetStringTypeCommandParameters(command, "@ProcessPath", item.ProcessPath);
@@ -111,8 +111,8 @@ namespace FenvoTro
                         Storage.SetStringTypeCommandParameters(command, "@Publisher", item.ProcessPublisher);
                         Storage.SetStringTypeCommandParameters(command, "@CommandLineArguments", item.CommandLine);
                         Storage.SetInt64TypeCommandParameters(command, "@FileSize", item.FileSize);
-                        Storage.SetStringTypeCommandParameters(command, "@ParentProcessPath", item.ParentProcessName);
-                        Storage.SetStringTypeCommandParameters(command, "@ParentProcessName", item.ParentProcessPath);
+                        Storage.SetStringTypeCommandParameters(command, "@ParentProcessPath", item.ParentProcessPath);
+                        Storage.SetStringTypeCommandParameters(command, "@ParentProcessName", item.ParentProcessName);
                         Storage.SetIntTypeCommandParameters(command, "@UserManuallyAllowed", item.UserManuallyAllowed);
                         Storage.SetIntTypeCommandParameters(command, "@UserFalsePositive", item.UserFalsePositive);
                         Storage.SetIntTypeCommandParameters(command, "@ScanResult", item.ScanResult);
@@ -287,7 +287,7 @@ namespace FenvoTro
                                 userVulnerableApp = reader.GetInt32(reader.GetOrdinal("UserVulnerableApp"));
                             }
 
-                            returnValue.Add(new ProcessItem(eventTime, actionType, userName, fileType, 0, processName, processPath, processHash, publisher, arguments, fileSize, 0, parentPath, parentName, manuallyAllowed, falsePositive, scanResult, voodooAiComposite, whiteListResult, firewallStatus, appName, webApp, userApp, vulnerableApp, userVulnerableApp));
+                            returnValue.Add(new ProcessItem(eventTime, userName, actionType, fileType, 0, processName, processPath, processHash, publisher, arguments, fileSize, 0, parentName, parentPath, manuallyAllowed, falsePositive, scanResult, voodooAiComposite, whiteListResult, firewallStatus, appName, webApp, userApp, vulnerableApp, userVulnerableApp));
                         }
                     }
                 }

@@ -538,7 +538,7 @@ namespace FenvoTro
                                     userVulnerableApp = reader.GetInt32(reader.GetOrdinal(Constants.WhitelistTableUserVulnerableAppColumnName));
                                 }
 
-                                accounts.Add(new ProcessItem(date, action, user, fileType, 0, processName, hash, path, publisher, cmd, fileSize, 0, parentName, parentPath, userManuallyAllowed, userFalsePositive, scanResult, voodooAiComposite, whitelistCloudResult, firewallStatus, applicationName, webApp, userWebApp, vulnerableApp, userVulnerableApp));
+                                accounts.Add(new ProcessItem(date, user, action, fileType, 0, processName, path, hash, publisher, cmd, fileSize, 0, parentName, parentPath, userManuallyAllowed, userFalsePositive, scanResult, voodooAiComposite, whitelistCloudResult, firewallStatus, applicationName, webApp, userWebApp, vulnerableApp, userVulnerableApp));
                             }
                         }
                     }
