@@ -61,7 +61,7 @@ namespace FenvoTro
         {
             try
             {
-                Match match = Regex.Match(this._Command, @"^(?:\s*""(?<process>[^""]+?)""[^\s]*)|^(?:\s*(?<process>[^\s]+?)(?=\s))(\s*(?<args>.+))*$");
+                Match match = Regex.Match(this._Command, @"^(?:\s*""(?<process>[^""]+?)""[^\s]*|\s*(?<process>[^\s]+?)(?=\s|$))(\s*(?<args>.+))*$");
                 if (!match.Success)
                 {
                     return;
