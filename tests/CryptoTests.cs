@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Security.Cryptography;
 using FenvoTro;
 using Xunit;
 
@@ -13,13 +11,8 @@ namespace Security.Tests
         {
             string file = TestFiles.NewPath("tool.exe");
             File.WriteAllText(file, "the program's bytes");
-            string expected;
-            using (var sha256 = SHA256.Create())
-            {
-                expected = BitConverter.ToString(sha256.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant();
-            }
 
-            Assert.Equal(expected, Crypto.GetSHA256(file));
+            Assert.Equal(TestFiles.Sha256Hex(file), Crypto.GetSHA256(file));
         }
 
         [Fact]

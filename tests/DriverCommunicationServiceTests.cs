@@ -3,9 +3,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.ServiceModel;
 using System.Threading;
 using System.Transactions;
@@ -44,10 +41,7 @@ namespace Security.Tests
             }
             Environment.SetEnvironmentVariable(DriverCommunication.PortVariable, port);
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            address = "net.tcp://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/DriverCommunicationService";
-            listener.Stop();
+            address = "net.tcp://localhost:" + TestFiles.FreeLoopbackPort() + "/DriverCommunicationService";
             host = FenvoTro.Program.OpenHost(address);
         }
 
@@ -113,11 +107,6 @@ namespace Security.Tests
         {
             string program = TestFiles.NewPath("tool.exe");
             File.WriteAllText(program, "the program's bytes");
-            string hash;
-            using (var sha256 = SHA256.Create())
-            {
-                hash = BitConverter.ToString(sha256.ComputeHash(File.ReadAllBytes(program))).Replace("-", "").ToLowerInvariant();
-            }
             Client client = Connect(2);
 
             WriteProcessCreation(101, "tool.exe", program, "tool.exe -q", 7, "parent.exe", "/opt/parent.exe", 0);
@@ -130,7 +119,7 @@ namespace Security.Tests
             Assert.Equal("tool.exe", tool.Info.ProcessName);
             Assert.Equal(program, tool.Info.ProcessPath);
             Assert.Equal("tool.exe -q", tool.Info.ProcessCommandLine);
-            Assert.Equal(hash, tool.Info.ProcessHash);
+            Assert.Equal(TestFiles.Sha256Hex(program), tool.Info.ProcessHash);
             Assert.Equal(new FileInfo(program).Length, tool.Info.ProcessFileSize);
             Assert.Equal(7, tool.Info.ParentProcessId);
             Assert.Equal("parent.exe", tool.Info.ParentProcessName);

@@ -11,25 +11,16 @@ namespace Security.Tests
 {
     public class MyWebClientTests
     {
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public void DownloadsFromALoopbackServer()
         {
-            string url = "http://127.0.0.1:" + FreePort() + "/";
+            string url = "http://127.0.0.1:" + TestFiles.FreeLoopbackPort() + "/";
             var server = new HttpListener();
             server.Prefixes.Add(url);
             server.Start();
             try
             {
-                Task serving = Task.Run(() =>
+                Task.Run(() =>
                 {
                     HttpListenerContext context = server.GetContext();
                     byte[] body = Encoding.UTF8.GetBytes("verdicts");
@@ -38,7 +29,6 @@ namespace Security.Tests
                 });
 
                 Assert.Equal("verdicts", new MyWebClient(10000).DownloadString(url + "list"));
-                serving.Wait(10000);
             }
             finally
             {

@@ -1,5 +1,4 @@
 using System;
-using System.Data.SQLite;
 using System.Linq;
 using FenvoTro;
 using Xunit;
@@ -17,12 +16,7 @@ namespace Security.Tests
         [Fact]
         public void SnapshotStoreKeepsEveryFieldAndItsScanResults()
         {
-            string file = TestFiles.NewPath("snapshot.dat");
-            using (var connection = Storage.GetConnection(file))
-            using (var command = new SQLiteCommand(SnapShotStorage.CreateTable, connection))
-            {
-                command.ExecuteNonQuery();
-            }
+            string file = TestFiles.NewDatabase("snapshot.dat", SnapShotStorage.CreateTable);
             var store = new SnapShotStorage(file);
             var vtDate = new DateTime(2026, 3, 4, 5, 6, 7);
             ProcessItem first = Item(@"c:\apps\tool.exe", "aa11", 2, vtDate);

@@ -1,5 +1,9 @@
 using System;
+using System.Data.SQLite;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using Xunit;
 
 // The tests share static state (the firewall's rules, the driver port, the allowlist, Paths).
@@ -16,6 +20,35 @@ namespace Security.Tests
         public static string NewPath(string name)
         {
             return Path.Combine(Folder, Guid.NewGuid().ToString("N").Substring(0, 8) + "-" + name);
+        }
+
+        /// <summary>A new database file holding the table that the statement creates.</summary>
+        public static string NewDatabase(string name, string createTable)
+        {
+            string file = NewPath(name);
+            using (var connection = FenvoTro.Storage.GetConnection(file))
+            using (var command = new SQLiteCommand(createTable, connection))
+            {
+                command.ExecuteNonQuery();
+            }
+            return file;
+        }
+
+        public static string Sha256Hex(string file)
+        {
+            using (var sha256 = SHA256.Create())
+            {
+                return BitConverter.ToString(sha256.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant();
+            }
+        }
+
+        public static int FreeLoopbackPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
     }
 }

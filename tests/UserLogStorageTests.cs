@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Data.SQLite;
 using System.Linq;
 using FenvoTro;
 using Xunit;
@@ -50,13 +49,7 @@ namespace Security.Tests
         [Fact]
         public void UpdateDatabaseFilesAddsTheLaterColumnsToAnOlderLog()
         {
-            string file = TestFiles.NewPath("userlog.dat");
-            using (var connection = Storage.GetConnection(file))
-            using (var command = new SQLiteCommand(connection))
-            {
-                command.CommandText = "CREATE TABLE UserLog (Id INTEGER PRIMARY KEY AUTOINCREMENT, EventTime DATETIME, ActionType text, UserName text, FileType int, ProcessName text, ProcessPath text, ProcessHash text, Publisher text, CommandLineArguments text, FileSize INT64, ParentProcessPath text, ParentProcessName text, ScanResult int, VoodooAiComposite DOUBLE, WhitelistCloudResult int, FirewallStatus int)";
-                command.ExecuteNonQuery();
-            }
+            string file = TestFiles.NewDatabase("userlog.dat", "CREATE TABLE UserLog (Id INTEGER PRIMARY KEY AUTOINCREMENT, EventTime DATETIME, ActionType text, UserName text, FileType int, ProcessName text, ProcessPath text, ProcessHash text, Publisher text, CommandLineArguments text, FileSize INT64, ParentProcessPath text, ParentProcessName text, ScanResult int, VoodooAiComposite DOUBLE, WhitelistCloudResult int, FirewallStatus int)");
             var store = new UserLogStorage(file);
 
             store.UpdateDatabaseFiles();

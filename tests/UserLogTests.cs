@@ -1,5 +1,4 @@
 using System;
-using System.Data.SQLite;
 using System.Linq;
 using FenvoTro;
 using Xunit;
@@ -11,12 +10,7 @@ namespace Security.Tests
         [Fact]
         public void PerUserLogKeepsAndClearsEachUsersEntries()
         {
-            string file = TestFiles.NewPath("peruser.dat");
-            using (var connection = Storage.GetConnection(file))
-            using (var command = new SQLiteCommand(UserLog.CreateTable, connection))
-            {
-                command.ExecuteNonQuery();
-            }
+            string file = TestFiles.NewDatabase("peruser.dat", UserLog.CreateTable);
             var log = new UserLog(file);
             var when = new DateTime(2026, 7, 8, 9, 10, 11);
             const string alice = "S-1-5-21-1001", bob = "S-1-5-21-1002";
