@@ -30,24 +30,11 @@ namespace Security.Tests
             var all = store.GetAllProcess();
             Assert.Equal(2, all.Count);
             ProcessItem read = all.Single(p => p.ProcessPath == first.ProcessPath);
-            Assert.Equal(first.User, read.User);
-            Assert.Equal(first.Action, read.Action);
-            Assert.Equal(first.FileType, read.FileType);
-            Assert.Equal(first.ProcessName, read.ProcessName);
-            Assert.Equal(first.ProcessHash, read.ProcessHash);
-            Assert.Equal(first.ProcessPublisher, read.ProcessPublisher);
-            Assert.Equal((string)first.CommandLine, (string)read.CommandLine);
-            Assert.Equal(1234L, read.FileSize);
-            Assert.Equal(first.ParentProcessName, read.ParentProcessName);
-            Assert.Equal(first.ParentProcessPath, read.ParentProcessPath);
-            Assert.Equal(1, read.UserManuallyAllowed);
-            Assert.Equal(1, read.UserFalsePositive);
-            Assert.Equal(2, read.ScanResult);
+            Items.AssertReadBack(first, read);
             Assert.Equal(vtDate, read.VTScanDate);
             Assert.Equal(3, read.VTThreatsDetected);
             Assert.Equal(70, read.VTEngineCount);
             Assert.Equal(2, read.VTFalsePositives);
-            Assert.Equal(0.25, read.VoodooAiComposite);
 
             Assert.Equal(true, store.UpdateScanResult(Item(first.ProcessPath, first.ProcessHash, 4, vtDate)));
             Assert.Equal(4, store.GetScanResult(first));

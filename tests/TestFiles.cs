@@ -63,5 +63,25 @@ namespace Security.Tests
             return new FenvoTro.ProcessItem(new System.DateTime(2026, 5, 6, 7, 8, 9), "alice", "Blocked", 3, 4242, "tool.exe", path, hash, "Publisher Ltd",
                 "tool.exe -q", 1234, 7, "parent.exe", @"c:\parent\parent.exe", manuallyAllowed, 1, scanResult, 0.75, 5, 3, "Tool", 1, 1, 1, 1);
         }
+
+        /// <summary>Asserts that a store read back, as they were written, the fields that every store keeps.</summary>
+        public static void AssertReadBack(FenvoTro.ProcessItem written, FenvoTro.ProcessItem read)
+        {
+            Assert.Equal(written.User, read.User);
+            Assert.Equal(written.Action, read.Action);
+            Assert.Equal(written.FileType, read.FileType);
+            Assert.Equal(written.ProcessName, read.ProcessName);
+            Assert.Equal(written.ProcessPath, read.ProcessPath);
+            Assert.Equal(written.ProcessHash, read.ProcessHash);
+            Assert.Equal(written.ProcessPublisher, read.ProcessPublisher);
+            Assert.Equal((string)written.CommandLine, (string)read.CommandLine);
+            Assert.Equal(written.FileSize, read.FileSize);
+            Assert.Equal(written.ParentProcessName, read.ParentProcessName);
+            Assert.Equal(written.ParentProcessPath, read.ParentProcessPath);
+            Assert.Equal(written.UserManuallyAllowed, read.UserManuallyAllowed);
+            Assert.Equal(written.UserFalsePositive, read.UserFalsePositive);
+            Assert.Equal(written.ScanResult, read.ScanResult);
+            Assert.Equal(written.VoodooAiComposite, read.VoodooAiComposite);
+        }
     }
 }

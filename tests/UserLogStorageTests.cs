@@ -20,19 +20,7 @@ namespace Security.Tests
 
             ProcessItem read = Assert.Single(store.GetAllProcess());
             Assert.Equal(item.TimeStamp, read.TimeStamp);
-            Assert.Equal("alice", read.User);
-            Assert.Equal("Blocked", read.Action);
-            Assert.Equal(3, read.FileType);
-            Assert.Equal(item.ProcessPath, read.ProcessPath);
-            Assert.Equal("aa11", read.ProcessHash);
-            Assert.Equal("Publisher Ltd", read.ProcessPublisher);
-            Assert.Equal("tool.exe -q", (string)read.CommandLine);
-            Assert.Equal(1234L, read.FileSize);
-            Assert.Equal("parent.exe", read.ParentProcessName);
-            Assert.Equal(item.ParentProcessPath, read.ParentProcessPath);
-            Assert.Equal(1, read.UserManuallyAllowed);
-            Assert.Equal(1, read.ScanResult);
-            Assert.Equal(0.75, read.VoodooAiComposite);
+            Items.AssertReadBack(item, read);
             Assert.Equal(5, read.WhitelistCloudResult);
             Assert.Equal(3, read.FirewallStatus);
             Assert.Equal("Tool", read.ApplicationName);

@@ -33,20 +33,7 @@ namespace Security.Tests
             Assert.False(store.DoesProcessExists(Items.New(@"c:\apps\tool.exe", "cc33")));
 
             ProcessItem read = Read(store, analyzing.ProcessPath);
-            Assert.Equal("alice", read.User);
-            Assert.Equal("Blocked", read.Action);
-            Assert.Equal(3, read.FileType);
-            Assert.Equal(analyzing.ProcessName, read.ProcessName);
-            Assert.Equal("aa11", read.ProcessHash);
-            Assert.Equal("Publisher Ltd", read.ProcessPublisher);
-            Assert.Equal("tool.exe -q", (string)read.CommandLine);
-            Assert.Equal(1234L, read.FileSize);
-            Assert.Equal("parent.exe", read.ParentProcessName);
-            Assert.Equal(analyzing.ParentProcessPath, read.ParentProcessPath);
-            Assert.Equal(1, read.UserManuallyAllowed);
-            Assert.Equal(1, read.UserFalsePositive);
-            Assert.Equal(1, read.ScanResult);
-            Assert.Equal(0.75, read.VoodooAiComposite);
+            Items.AssertReadBack(analyzing, read);
             Assert.Equal(5, read.WhitelistCloudResult);
             Assert.Equal(3, read.FirewallStatus);
             Assert.Equal("Tool", read.ApplicationName);
