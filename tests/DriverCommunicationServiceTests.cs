@@ -78,11 +78,17 @@ namespace Security.Tests
             }
         }
 
-        private Client Connect(int threads)
+        private Client NewClient()
         {
             var client = new Client();
             client.Service = new DuplexChannelFactory<IDriverCommunicationService>(
                 new InstanceContext(client), new NetTcpBinding(SecurityMode.None), address).CreateChannel();
+            return client;
+        }
+
+        private Client Connect(int threads)
+        {
+            Client client = NewClient();
             Assert.True(client.Service.Connect(threads));
             return client;
         }
@@ -182,9 +188,7 @@ namespace Security.Tests
         public void ConnectFailsWhileTheDriverIsNotLoaded()
         {
             Environment.SetEnvironmentVariable(DriverCommunication.PortVariable, null);
-            var client = new Client();
-            client.Service = new DuplexChannelFactory<IDriverCommunicationService>(
-                new InstanceContext(client), new NetTcpBinding(SecurityMode.None), address).CreateChannel();
+            Client client = NewClient();
             Assert.False(client.Service.Connect(2));
             ((IClientChannel)client.Service).Abort();
         }
