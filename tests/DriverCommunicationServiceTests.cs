@@ -100,12 +100,27 @@ namespace Security.Tests
 
         private string[] Replies(int count)
         {
-            string replies = port + ".replies";
-            for (int i = 0; i < 600 && (!File.Exists(replies) || File.ReadAllLines(replies).Length < count); i++)
+            string[] replies = ReadReplies();
+            for (int i = 0; i < 600 && replies.Length < count; i++)
             {
                 Thread.Sleep(50);
+                replies = ReadReplies();
             }
-            return File.ReadAllLines(replies);
+            return replies;
+        }
+
+        /* Shares write access, so that the driver's stand-in can append a reply while the test reads. */
+        private string[] ReadReplies()
+        {
+            string replies = port + ".replies";
+            if (!File.Exists(replies))
+            {
+                return new string[0];
+            }
+            using (var reader = new StreamReader(new FileStream(replies, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            }
         }
 
         [Fact]
