@@ -182,6 +182,31 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ProcessesStillWaitingWhenTheClientDisconnectsAreAllowed()
+        {
+            Client client = Connect(2);
+            WriteProcessCreation(301, "waits.exe", "/opt/waits.exe", "waits.exe", 1, "init", "/sbin/init", 5);
+            ProcessCreationCtx waiting = client.Next();
+            client.Disconnect();
+            Assert.Equal(new[] { waiting.Id + "\t301\tallowed" }, Replies(1));
+        }
+
+        [Fact]
+        public void AProcessWhoseClientIsGoneIsAllowedAndItsSlotServesTheNext()
+        {
+            Client gone = Connect(1);
+            // Left without Disconnect: under Mono the service's next callback to it throws.
+            ((IClientChannel)gone.Service).Abort();
+            WriteProcessCreation(401, "first.exe", "/opt/first.exe", "first.exe", 1, "init", "/sbin/init", 5);
+            WriteProcessCreation(402, "second.exe", "/opt/second.exe", "second.exe", 1, "init", "/sbin/init", 5);
+            string[] replies = Replies(2);
+            Assert.Equal(2, replies.Length);
+            Assert.EndsWith("\t401\tallowed", replies[0]);
+            Assert.EndsWith("\t402\tallowed", replies[1]);
+            NewClient().Disconnect();
+        }
+
+        [Fact]
         public void DispatcherWaitsWhileEveryWorkerSlotIsBusy()
         {
             var log = new MemoryAppender();

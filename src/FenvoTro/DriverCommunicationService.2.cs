@@ -96,6 +96,8 @@ namespace FenvoTro
             catch (Exception ex)
             {
                 DeveloperLog.LogError("[{0}] - Connect() - " + ex.Message + " - " + ex.StackTrace);
+                // Stop the driver and thread already started
+                Disconnect();
 
                 return false;
             }
@@ -119,8 +121,8 @@ namespace FenvoTro
                             thDetails = threadsContext[index];
                             break;
                         }
-                    // Run a worker per slot and wait for them
-                    Task.WaitAll(Enumerable.Range(0, threadsContext.Count()).Select(slot => Task.Run(() =>
+                    // Take the free slot on this thread
+                    new Action(() =>
                     {
                         // No free slot, stop handling
                         if (thDetails == null)
@@ -137,7 +139,7 @@ namespace FenvoTro
                         ThreadPool.QueueUserWorkItem(new WaitCallback(HandleSingleProcess), thDetails);
                         // Wait for request
                         BeginWaitForDriverEvent();
-                    })).ToArray());
+                    }).Invoke();
                     // Wait methods that will be used
                     List<WaitHandle> arrayForWait = new List<WaitHandle>();
                     // Loop & Add to wait
@@ -147,7 +149,7 @@ namespace FenvoTro
                             arrayForWait.Add(threadsContext[index].DoneEvent.WaitHandle);
                     }
                     // Wait for one of them
-                    if (arrayForWait.Count == maxThread)
+                    if (arrayForWait.Count == maxThread + 1)
                         WaitHandle.WaitAny(arrayForWait.ToArray());
                 }
                 // We are closing, disconnect
@@ -249,18 +251,17 @@ namespace FenvoTro
                     if (channelCtx.Channel.State == CommunicationState.Opened && isConnected == true)
                     {
                         // Send event to client
-                        callback.OnProcessCreation(procInfo);
+                        try { callback.OnProcessCreation(procInfo); }
+                        catch (Exception e) { DeveloperLog.LogError("[{0}] - HandleSingleProcess() - Client gone: " + e.Message); /* allow ASAP */ procInfo.Allowed = true; procInfo.Handle.Set(); }
                     }
-                    else { DeveloperLog.LogError("[{0}] - HandleSingleProcess() - OperationContext.Current.Channel.State = {0}", channelCtx.Channel.State); /* IGNORE - This will block (waiting for event handle) and other processes will be blocked, allow ASAP */ procInfo.Allowed = true; }
+                    else { DeveloperLog.LogError("[{0}] - HandleSingleProcess() - OperationContext.Current.Channel.State = {0}", channelCtx.Channel.State); /* IGNORE - This will block (waiting for event handle) and other processes will be blocked, allow ASAP */ procInfo.Allowed = true; procInfo.Handle.Set(); }
                     // Wait client response
                     if (isConnected == true)
-                    {
                         procInfo.Handle.WaitOne();
-                        // Remove from Q - LOCK
-                        lock (changeTable)
-                            contexts.Remove(procInfo);
-                    }
                     else procInfo.Allowed = true;
+                    // Remove from Q - LOCK
+                    lock (changeTable)
+                        contexts.Remove(procInfo);
                     // Send the answer to driver
                     try { driverMessage.ReplyToDriver(procInfo.Allowed); }
                     catch (DriverCommunicationException driverError)
@@ -299,6 +300,13 @@ namespace FenvoTro
                 isConnected = false;
                 // Cancel any sync I/Os (this will place sync in waiting)
                 driverComm.CancelIo();
+                // Allow the processes still waiting for the client
+                lock (changeTable)
+                    foreach (ProcessCreationCtx pending in contexts)
+                    {
+                        pending.Allowed = true;
+                        pending.Handle.Set();
+                    }
                 // Wait for all Driver requests to complete
                 for (index = 0; index <= maxThread; index++)
                     if (threadsContext[index].Used == true)
@@ -306,7 +314,8 @@ namespace FenvoTro
                 driverComm.Dispose();
                 driverComm = null;
                 // Hope they won't, but lets try to just not have our main thread "hang"
-                myThread.Join();
+                if (Thread.CurrentThread != myThread)
+                    myThread.Join();
                 // Done
                 DeveloperLog.LogDebug("[{0}] - OnClientConnect() - Finish");
             }

@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Collections;
 using DriverTransport;
@@ -73,6 +75,7 @@ namespace FenvoTro
             catch (Exception ex)
             {
                 DeveloperLog.LogError("Failed to connect. Exception: " + ex.Message + ". Stack trace: " + ex.StackTrace);
+                Disconnect();
                 success = false;
             }
 
@@ -174,11 +177,10 @@ namespace FenvoTro
             String parentProcessPath = string.Empty;
             String parentProcessName = string.Empty;
             DriverResponse driverResponse = null;
+            ThreadDetails tCtx = (ThreadDetails)threadContext;
 
             try
             {
-                ThreadDetails tCtx = (ThreadDetails)threadContext;
-
                 driverComm = tCtx.DriverComm;
 
                 tCtx.StartedEvent.Set();
@@ -198,7 +200,16 @@ namespace FenvoTro
 
                     if (processPath.StartsWith(@"\Device\HarddiskVolume"))
                     {
-                        processPath = processPath.Replace(@"\Device\HarddiskVolume2", System.Environment.GetEnvironmentVariable("SystemDrive"));
+                        /* The volume's device name back to the drive letter it is mounted on */
+                        foreach (String drive in Environment.GetLogicalDrives())
+                        {
+                            StringBuilder device = new StringBuilder(260);
+                            if (QueryDosDevice(drive.TrimEnd('\\'), device, device.Capacity) != 0 && processPath.StartsWith(device + @"\", StringComparison.OrdinalIgnoreCase))
+                            {
+                                processPath = drive.TrimEnd('\\') + processPath.Substring(device.Length);
+                                break;
+                            }
+                        }
                     }
 
                     using (ProcessCreationCtx procCtx = new ProcessCreationCtx())
@@ -230,27 +241,37 @@ namespace FenvoTro
                         IHandleProcessCallback callback = this.callback.GetCallbackChannel<IHandleProcessCallback>();
                         if (this.callback.Channel.State == CommunicationState.Opened && connected)
                         {
-                            callback.OnProcessCreation(procCtx);
+                            try
+                            {
+                                callback.OnProcessCreation(procCtx);
+                            }
+                            catch (Exception ex)
+                            {
+                                DeveloperLog.LogError("GUI not available. Exception: " + ex.Message);
+                                procCtx.Allowed = true;
+                                procCtx.Handle.Set();
+                            }
                         }
                         else
                         {
                             DeveloperLog.LogError("GUI not available, state: {0}", this.callback.Channel.State);
                             procCtx.Allowed = true;
+                            procCtx.Handle.Set();
                         }
 
                         if (connected)
                         {
                             procCtx.Handle.WaitOne();
-
-                            // Remove process before going out of scope, in order to cleanup context
-                            lock (lockObject)
-                            {
-                                this.processCreationCtxs.Remove(procCtx);
-                            }
                         }
                         else
                         {
                             procCtx.Allowed = true;
+                        }
+
+                        // Remove process before going out of scope, in order to cleanup context
+                        lock (lockObject)
+                        {
+                            this.processCreationCtxs.Remove(procCtx);
                         }
 
                         try
@@ -264,8 +285,6 @@ namespace FenvoTro
                     }
                 }
 
-                tCtx.DoneEvent.Set();
-                tCtx.Used = false;
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
                 GC.Collect();
@@ -273,6 +292,11 @@ namespace FenvoTro
             catch (Exception ex)
             {
                 DeveloperLog.LogError("Error in HandlePendingCreations. Exception: " + ex.Message + ". Stack trace: " + ex.StackTrace);
+            }
+            finally
+            {
+                tCtx.DoneEvent.Set();
+                tCtx.Used = false;
             }
         }
 
@@ -295,6 +319,16 @@ namespace FenvoTro
                 /* Cancel current pending IO if any */
                 driverComm.CancelIo();
 
+                /* Release the processes still waiting for the client's verdict */
+                lock (lockObject)
+                {
+                    foreach (ProcessCreationCtx procCtx in processCreationCtxs)
+                    {
+                        procCtx.Allowed = true;
+                        procCtx.Handle.Set();
+                    }
+                }
+
                 /* Wait for all threads to complete */
                 max = numberOfThreads;
                 for (i = 0; i <= max; i++)
@@ -311,7 +345,10 @@ namespace FenvoTro
                 driverComm.Dispose();
                 driverComm = null;
 
-                disconnectThread.Join();
+                if (Thread.CurrentThread != disconnectThread)
+                {
+                    disconnectThread.Join();
+                }
 
                 DeveloperLog.LogDebug("Done!");
             }
@@ -388,6 +425,9 @@ namespace FenvoTro
         }
 
         #endregion
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern UInt32 QueryDosDevice(String lpDeviceName, StringBuilder lpTargetPath, Int32 ucchMax);
 
         private DriverCommunication driverComm = null;
         private Boolean connected;

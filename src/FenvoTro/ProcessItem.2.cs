@@ -28,7 +28,8 @@ namespace FenvoTro
             protected internal set
             {
                 this.path = (WinPath)value;
-                ProcessName = System.IO.Path.GetFileName(path);
+                if (string.IsNullOrEmpty(ProcessName))
+                    ProcessName = System.IO.Path.GetFileName(path);
             }
         }
         [DataMember]

@@ -73,7 +73,7 @@ namespace FenvoTro
         public string ProcessPath
         {
             get { return this._ProcessPath; }
-            protected internal set { this._ProcessPath = (WinPath)value; _ProcessName = Path.GetFileName(_ProcessPath); }
+            protected internal set { this._ProcessPath = (WinPath)value; if (String.IsNullOrEmpty(_ProcessName)) _ProcessName = Path.GetFileName(_ProcessPath); }
         } //ProcessPath
 
         private string _ProcessHash;
