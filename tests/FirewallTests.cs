@@ -18,7 +18,7 @@ namespace Security.Tests
 
         private static NET_FW_RULE_DIRECTION_[] BlockingDirectionsFor(string path)
         {
-            return Rules().Where(r => r.ApplicationName == path && r.Name == RulePrefix + " " + path && r.Action == NET_FW_ACTION_.NET_FW_ACTION_BLOCK && r.Enabled)
+            return Rules().Where(r => r.ApplicationName == path && r.Name == RulePrefix + " " + path && r.Action == NET_FW_ACTION_.NET_FW_ACTION_BLOCK && r.Enabled && r.InterfaceTypes == "All")
                 .Select(r => r.Direction).OrderBy(d => d).ToArray();
         }
 
@@ -43,11 +43,16 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void WindowsPathsAreLeftToTheCallerAndAddNoRule()
+        public void InstalledProgramsAddNoRuleAndOtherWindowsPathsDo()
         {
             int before = Rules().Count;
-            Assert.True(Firewall.CheckAddFirewallRule(@"c:\apps\tool.exe", 3));
+            Assert.True(Firewall.CheckAddFirewallRule(@"C:\Program Files\Tool\tool.exe", 3));
             Assert.Equal(before, Rules().Count);
+
+            string path = @"c:\apps\tool.exe";
+            Assert.True(Firewall.CheckAddFirewallRule(path, 3));
+            Assert.Equal(2, BlockingDirectionsFor(path).Length);
+            Firewall.CheckRemoveFirewallRule(path);
         }
 
         [Fact]

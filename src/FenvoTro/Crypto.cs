@@ -14,7 +14,7 @@ namespace FenvoTro
             try
             {
                 if (processPath.Contains(@"\\"))
-                    processPath = processPath.Replace(@"\\", @"\").TrimEnd(' ');
+                    processPath = processPath.Substring(0, 1) + processPath.Substring(1).Replace(@"\\", @"\").TrimEnd(' ');
                 if (FilePathHasInvalidChars(processPath))
                 {
                     foreach (char c in Path.GetInvalidPathChars())

@@ -21,7 +21,7 @@ namespace FenvoTro
             bool result = false;
             try
             {
-                if (processPath.Contains("program files"))
+                if (processPath.IndexOf("program files", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     result = true;
                 }
@@ -107,7 +107,7 @@ namespace FenvoTro
                     try
                     {
                         if (string.IsNullOrEmpty(rule.ApplicationName) || string.Compare(processPath, rule.ApplicationName, StringComparison.InvariantCultureIgnoreCase) != 0 || rule.Profiles != (int)profile || rule.Protocol != (int)protocol) continue;
-                        policy.Rules.Remove(ruleName);
+                        policy.Rules.Remove(rule.Name);
                     }
                     catch (Exception err)
                     {

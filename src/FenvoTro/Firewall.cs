@@ -18,7 +18,7 @@ namespace FenvoTro
         {
             try
             {
-                if (processPath.Contains(@":\"))
+                if (processPath.IndexOf(@":\program files", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return (true);
                 }
@@ -83,7 +83,7 @@ namespace FenvoTro
                     outboundFirewallRule.Profiles = (int)profile;
                     outboundFirewallRule.Protocol = (int)protocol;
                     outboundFirewallRule.Enabled = true;
-                    outboundFirewallRule.InterfaceTypes = "RemoteAccess";
+                    outboundFirewallRule.InterfaceTypes = "All";
                     
                     if (RuleFoundBlock == false)
                     {
@@ -120,7 +120,7 @@ namespace FenvoTro
                             {
                                 if ((rule.Profiles == (int)profile) && (rule.Protocol == (int)protocol))
                                 {
-                                    firewallPolicy.Rules.Remove(ruleName);
+                                    firewallPolicy.Rules.Remove(rule.Name);
                                 }
                             }
                         }
@@ -167,6 +167,7 @@ namespace FenvoTro
                     }
                     catch (Exception ex)
                     {
+                        DeveloperLog.LogError(@"CleanupFirewallRules: " + ex.Message + @", " + ex.StackTrace);
                     }
                 }
 
@@ -203,6 +204,7 @@ namespace FenvoTro
                     }
                     catch (Exception ex)
                     {
+                        DeveloperLog.LogError(@"ClearFirewallRules: " + ex.Message + @", " + ex.StackTrace);
                     }
                 }
 

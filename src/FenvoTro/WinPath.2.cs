@@ -30,9 +30,9 @@ namespace FenvoTro
                     p = p.Substring(@"\\?\".Length);
                 }
 
-                if (p.StartsWith(@"\\??\"))
+                if (p.StartsWith(@"\??\"))
                 {
-                    p = p.Substring(@"\\??\".Length);
+                    p = p.Substring(@"\??\".Length);
                 }
 
                 if (p.ToUpperInvariant().StartsWith(@"\DEVICE\"))
@@ -41,7 +41,7 @@ namespace FenvoTro
                     filepath_f = false;
                 }
 
-                p = Regex.Replace(p, @"\\\\", @"\", RegexOptions.IgnoreCase);
+                p = Regex.Replace(p, @"(?<!^)\\\\", @"\", RegexOptions.IgnoreCase);
 
                 return new WinPath(p.ToLowerInvariant()) { IsNetworkPath = !filepath_f };
             }

@@ -65,7 +65,7 @@ namespace FenvoTro
                     {
                         if (p.StartsWith(@"\"))
                         {
-                            p = "X:" + p;
+                            p = Environment.GetEnvironmentVariable("SystemDrive") + p;
                         }
                         else
                         {
