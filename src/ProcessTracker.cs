@@ -34,7 +34,7 @@ static class ProcessTracker
     private static List<ProcessItem> _pList = new List<ProcessItem>();
 
     //  Current Working Directory
-    public static string EnvironmentVariableOne = Environment.GetEnvironmentVariable(@"CD");
+    public static string EnvironmentVariableOne = Environment.CurrentDirectory;
 
     //  Current User Temp Directory
     public static string EnvironmentVariableTwo = Environment.GetEnvironmentVariable(@"TEMP");

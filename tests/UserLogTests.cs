@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.Linq;
 using FenvoTro;
 using Xunit;
@@ -29,6 +30,14 @@ namespace Security.Tests
             Assert.Equal(@"c:\apps\tool.exe", first.Path);
             Assert.Equal("aa11", first.Hash);
             Assert.Equal("other.exe", alices[1].Process);
+            using (var connection = Storage.GetConnection(file))
+            using (var reader = new SQLiteCommand("SELECT * FROM UserLog", connection).ExecuteReader())
+            {
+                // Each column is typed as the value it holds.
+                Assert.True(reader.Read());
+                Assert.IsType<DateTime>(reader["DateTime"]);
+                Assert.IsType<string>(reader["SID"]);
+            }
 
             log.ClearAll(alice);
             Assert.Empty(log.GetUserLog(alice));

@@ -77,6 +77,48 @@ namespace Security.Tests
             store.RemoveProcess(notSafe);
             Assert.False(store.DoesProcessExists(notSafe));
             Assert.Single(store.GetAllProcess());
+
+            // A process whose path is not known keeps its name.
+            Assert.True(store.AddProcess(Items.New("", "gg77")));
+            Assert.Equal("tool.exe", store.GetAllProcess().Single(p => p.ProcessHash == "gg77").ProcessName);
+        }
+
+        [Fact]
+        public void TheUsersMarksAreKeptOneRowEachAndChangedInPlace()
+        {
+            string file;
+            WhitelistStorage store = NewStore(out file);
+            store.UpdateDatabaseFiles();
+            ProcessItem item = Items.New(@"c:\apps\tool.exe", "aa11");
+
+            Assert.True(store.UpdateUserWebApp(item));
+            Assert.True(store.UpdateUserVulnerableApp(item));
+            Assert.True(store.UpdateUserFalsePositive(item));
+            item.UserWebApp = 0;
+            item.UserVulnerableApp = 0;
+            item.UserFalsePositive = 0;
+            Assert.True(store.UpdateUserWebApp(item));
+            Assert.True(store.UpdateUserVulnerableApp(item));
+            Assert.True(store.UpdateUserFalsePositive(item));
+
+            Assert.Equal(new[] { "Tool|0" }, Rows(file, "SELECT SoftwareName || '|' || UserWebApp FROM UserWebApp"));
+            Assert.Equal(new[] { "Tool|0" }, Rows(file, "SELECT VulnerableAppName || '|' || UserVulnerableApp FROM UserVulnerableApp"));
+            Assert.Equal(new[] { "aa11|1234|alice|0" }, Rows(file,
+                "SELECT UserFalsePositiveHash || '|' || UserFalsePositiveFileSize || '|' || UserFalsePositiveUser || '|' || UserFalsePositive FROM UserFalsePositive"));
+        }
+
+        private static string[] Rows(string file, string select)
+        {
+            using (var connection = Storage.GetConnection(file))
+            using (var reader = new System.Data.SQLite.SQLiteCommand(select, connection).ExecuteReader())
+            {
+                var rows = new System.Collections.Generic.List<string>();
+                while (reader.Read())
+                {
+                    rows.Add(reader.GetString(0));
+                }
+                return rows.ToArray();
+            }
         }
 
         [Fact]

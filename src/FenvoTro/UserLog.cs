@@ -116,6 +116,6 @@ namespace FenvoTro {
         public static readonly string CreateTable = string.Format(CultureInfo.InvariantCulture,
             "CREATE TABLE {0}" +
             "({1} DATETIME, {2} VARCHAR, {3} VARCHAR, {4} VARCHAR, {5} VARCHAR, {6} VARCHAR);",
-            TableName, SID, DateTime, Action, Process, Path, Hash);
+            TableName, DateTime, SID, Action, Process, Path, Hash);
     }
 }

@@ -612,7 +612,7 @@ namespace FenvoTro
 
                         if (dataTableColumns.Select("COLUMN_NAME = '" + Columns.ApplicationName + "'").Length == 0)
                         {
-                            command.CommandText = string.Format(CultureInfo.InvariantCulture, "ALTER TABLE {0} ADD COLUMN {1} INTEGER", MyApplicationInfo.WhitelistTableName, Columns.ApplicationName);
+                            command.CommandText = string.Format(CultureInfo.InvariantCulture, "ALTER TABLE {0} ADD COLUMN {1} TEXT", MyApplicationInfo.WhitelistTableName, Columns.ApplicationName);
                             command.ExecuteNonQuery();
                         }
 

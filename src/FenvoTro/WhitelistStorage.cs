@@ -661,7 +661,7 @@ namespace FenvoTro
                         tableCount = schema.Select("TABLE_NAME = '" + Constants.UserWebApp + "'").Length;
                         if (tableCount == 0)
                         {
-                            sqLiteCommand.CommandText = string.Format(CultureInfo.InvariantCulture, "CREATE TABLE {0} ({1} STRING)", Constants.UserWebApp, Constants.WebAppName);
+                            sqLiteCommand.CommandText = string.Format(CultureInfo.InvariantCulture, "CREATE TABLE {0} ({1} STRING, {2} INTEGER)", Constants.UserWebApp, Constants.WebAppName, Constants.WhitelistTableUserWebAppColumnName);
                             sqLiteCommand.ExecuteNonQuery();
                         }
 
@@ -669,7 +669,7 @@ namespace FenvoTro
                         tableCount = schema.Select("TABLE_NAME = '" + Constants.UserVulnerableApp + "'").Length;
                         if (tableCount == 0)
                         {
-                            sqLiteCommand.CommandText = string.Format(CultureInfo.InvariantCulture, "CREATE TABLE {0} ({1} STRING, {2} STRING, {3} STRING)", Constants.UserVulnerableApp, Constants.VulnerableAppName, Constants.VulnerableAppVersion, Constants.VulnerableAppCveId);
+                            sqLiteCommand.CommandText = string.Format(CultureInfo.InvariantCulture, "CREATE TABLE {0} ({1} STRING, {2} STRING, {3} STRING, {4} INTEGER)", Constants.UserVulnerableApp, Constants.VulnerableAppName, Constants.VulnerableAppVersion, Constants.VulnerableAppCveId, Constants.WhitelistTableUserVulnerableAppColumnName);
                             sqLiteCommand.ExecuteNonQuery();
                         }
 
@@ -677,7 +677,7 @@ namespace FenvoTro
                         tableCount = schema.Select("TABLE_NAME = '" + Constants.UserFalsePositive + "'").Length;
                         if (tableCount == 0)
                         {
-                            sqLiteCommand.CommandText = string.Format(CultureInfo.InvariantCulture, "CREATE TABLE {0} ({1} STRING, {2} INTEGER, {3} STRING)", Constants.UserFalsePositive, Constants.UserFalsePositiveHash, Constants.UserFalsePositiveFileSize, Constants.UserFalsePositiveUser);
+                            sqLiteCommand.CommandText = string.Format(CultureInfo.InvariantCulture, "CREATE TABLE {0} ({1} STRING, {2} INTEGER, {3} STRING, {4} INTEGER)", Constants.UserFalsePositive, Constants.UserFalsePositiveHash, Constants.UserFalsePositiveFileSize, Constants.UserFalsePositiveUser, Constants.WhitelistTableUserFalsePositiveColumnName);
                             sqLiteCommand.ExecuteNonQuery();
                         }
                     }
@@ -769,15 +769,27 @@ namespace FenvoTro
                     using (var sqLiteCommand = new SQLiteCommand(connection))
                     {
                         sqLiteCommand.CommandText = string.Format(CultureInfo.InvariantCulture,
-                            "UPDATE {0} SET {1} = @uwa WHERE SoftwareName = @ppn",
+                            "UPDATE {0} SET {1} = @uwa WHERE {2} = @ppn",
                             Constants.UserWebApp,
                             Constants.WhitelistTableUserWebAppColumnName,
                             Constants.WebAppName);
 
-                        Storage.SetStringTypeCommandParameters(sqLiteCommand, "@ppn", item.ProcessPath);
+                        Storage.SetStringTypeCommandParameters(sqLiteCommand, "@ppn", item.ApplicationName);
                         Storage.SetIntTypeCommandParameters(sqLiteCommand, "@uwa", item.UserWebApp);
 
                         result = sqLiteCommand.ExecuteNonQuery() == 1;
+
+                        // The first mark of this application
+                        if (!result)
+                        {
+                            sqLiteCommand.CommandText = string.Format(CultureInfo.InvariantCulture,
+                                "INSERT INTO {0} ({1}, {2}) VALUES (@uwa, @ppn)",
+                                Constants.UserWebApp,
+                                Constants.WhitelistTableUserWebAppColumnName,
+                                Constants.WebAppName);
+
+                            result = sqLiteCommand.ExecuteNonQuery() == 1;
+                        }
                     }
                 }
             }
@@ -806,10 +818,22 @@ namespace FenvoTro
                             Constants.WhitelistTableUserVulnerableAppColumnName,
                             Constants.VulnerableAppName);
 
-                        Storage.SetStringTypeCommandParameters(sqLiteCommand, "@ppn", item.ProcessPath);
+                        Storage.SetStringTypeCommandParameters(sqLiteCommand, "@ppn", item.ApplicationName);
                         Storage.SetIntTypeCommandParameters(sqLiteCommand, "@uva", item.UserVulnerableApp);
 
                         result = sqLiteCommand.ExecuteNonQuery() == 1;
+
+                        // The first mark of this application
+                        if (!result)
+                        {
+                            sqLiteCommand.CommandText = string.Format(CultureInfo.InvariantCulture,
+                                "INSERT INTO {0} ({1}, {2}) VALUES (@uva, @ppn)",
+                                Constants.UserVulnerableApp,
+                                Constants.WhitelistTableUserVulnerableAppColumnName,
+                                Constants.VulnerableAppName);
+
+                            result = sqLiteCommand.ExecuteNonQuery() == 1;
+                        }
                     }
                 }
             }
@@ -846,6 +870,20 @@ namespace FenvoTro
                         Storage.SetIntTypeCommandParameters(sqLiteCommand, "@ufp", item.UserFalsePositive);
 
                         result = sqLiteCommand.ExecuteNonQuery() == 1;
+
+                        // The first flag of this file
+                        if (!result)
+                        {
+                            sqLiteCommand.CommandText = string.Format(CultureInfo.InvariantCulture,
+                                "INSERT INTO {0} ({1}, {2}, {3}, {4}) VALUES (@ph, @fs, @un, @ufp)",
+                                Constants.UserFalsePositive,
+                                Constants.UserFalsePositiveHash,
+                                Constants.UserFalsePositiveFileSize,
+                                Constants.UserFalsePositiveUser,
+                                Constants.WhitelistTableUserFalsePositiveColumnName);
+
+                            result = sqLiteCommand.ExecuteNonQuery() == 1;
+                        }
                     }
                 }
             }
