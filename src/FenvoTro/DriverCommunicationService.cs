@@ -33,10 +33,10 @@ namespace FenvoTro
             {
                 DeveloperLog.LogDebug("Connected request from client. Threads: {0}", threads);
 
-                callback = OperationContext.Current;
+                channelCtx = OperationContext.Current;
                 processCreationCtxs = new List<ProcessCreationCtx>();
 
-                numberOfThreads = threads - 1;
+                maxThread = threads - 1;
 
                 try
                 {
@@ -53,18 +53,18 @@ namespace FenvoTro
                     return success;
                 }
 
-                worker = new ThreadDetails[numberOfThreads + 1];
-                for (Int32 i = 0; i <= numberOfThreads; i++)
+                worker = new ThreadDetails[maxThread + 1];
+                for (Int32 i = 0; i <= maxThread; i++)
                 {
                     worker[i] = new ThreadDetails();
                 }
 
-                disconnectThread = new Thread(ThreadFunction);
+                mainLoopThread = new Thread(ThreadFunction);
                 stopped = false;
-                disconnectThread.Name = "CommandLogger";
-                disconnectThread.IsBackground = true;
-                disconnectThread.Priority = ThreadPriority.AboveNormal;
-                disconnectThread.Start();
+                mainLoopThread.Name = "DriverCommunicationService";
+                mainLoopThread.IsBackground = true;
+                mainLoopThread.Priority = ThreadPriority.AboveNormal;
+                mainLoopThread.Start();
 
                 // Make sure that we trigger a fake protection request in order to initialize all pending IO requests
                 // have to be done just one time after all threads have been created in order to trigger very first IO irp in kernel.
@@ -93,7 +93,7 @@ namespace FenvoTro
                 {
                     // Select one free worker thread
                     tCtx = null;
-                    for (int i = 0; i <= numberOfThreads; i++)
+                    for (int i = 0; i <= maxThread; i++)
                     {
                         if (worker[i].Used == false)
                         {
@@ -121,7 +121,7 @@ namespace FenvoTro
                     }
 
                     List<ManualResetEvent> doneEvents = new List<ManualResetEvent>();
-                    for (int i = 0; i <= numberOfThreads; i++)
+                    for (int i = 0; i <= maxThread; i++)
                     {
                         if (worker[i].Used == true)
                         {
@@ -129,7 +129,7 @@ namespace FenvoTro
                         }
                     }
 
-                    if(doneEvents.Count == numberOfThreads + 1)
+                    if(doneEvents.Count == maxThread + 1)
                     {
                         var events = doneEvents.ToArray();
                         WaitHandle.WaitAny(events);
@@ -172,7 +172,7 @@ namespace FenvoTro
             String processName = string.Empty;
             String processPath = string.Empty;
             String cmdLine = string.Empty;
-            Int64 parentProcessFileSize = 0;
+            Int64 processFileSize = 0;
             Int32 parentPid = 0;
             String parentProcessPath = string.Empty;
             String parentProcessName = string.Empty;
@@ -196,7 +196,7 @@ namespace FenvoTro
 
                 if (driverResponse != null)
                 {
-                    driverResponse.ReadResponse(out pid, out processName, out processPath, out cmdLine, out parentPid, out parentProcessName, out parentProcessPath, out parentProcessFileSize);
+                    driverResponse.ReadResponse(out pid, out processName, out processPath, out cmdLine, out parentPid, out parentProcessName, out parentProcessPath, out processFileSize);
 
                     if (processPath.StartsWith(@"\Device\HarddiskVolume"))
                     {
@@ -220,7 +220,7 @@ namespace FenvoTro
                         procCtx.Info.ProcessName = processName;
                         procCtx.Info.ProcessPath = processPath;
                         procCtx.Info.ProcessCommandLine = cmdLine;
-                        procCtx.Info.ProcessFileSize = parentProcessFileSize;
+                        procCtx.Info.ProcessFileSize = processFileSize;
                         if (File.Exists(processPath))
                         {
                             procCtx.Info.ProcessHash = Crypto.GetSHA256(processPath);
@@ -238,8 +238,8 @@ namespace FenvoTro
                             this.processCreationCtxs.Add(procCtx);
                         }
 
-                        IHandleProcessCallback callback = this.callback.GetCallbackChannel<IHandleProcessCallback>();
-                        if (this.callback.Channel.State == CommunicationState.Opened && connected)
+                        IHandleProcessCallback callback = this.channelCtx.GetCallbackChannel<IHandleProcessCallback>();
+                        if (this.channelCtx.Channel.State == CommunicationState.Opened && connected)
                         {
                             try
                             {
@@ -254,7 +254,7 @@ namespace FenvoTro
                         }
                         else
                         {
-                            DeveloperLog.LogError("GUI not available, state: {0}", this.callback.Channel.State);
+                            DeveloperLog.LogError("GUI not available, state: {0}", this.channelCtx.Channel.State);
                             procCtx.Allowed = true;
                             procCtx.Handle.Set();
                         }
@@ -330,7 +330,7 @@ namespace FenvoTro
                 }
 
                 /* Wait for all threads to complete */
-                max = numberOfThreads;
+                max = maxThread;
                 for (i = 0; i <= max; i++)
                 {
                     if (worker[i].Used)
@@ -345,9 +345,9 @@ namespace FenvoTro
                 driverComm.Dispose();
                 driverComm = null;
 
-                if (Thread.CurrentThread != disconnectThread)
+                if (Thread.CurrentThread != mainLoopThread)
                 {
-                    disconnectThread.Join();
+                    mainLoopThread.Join();
                 }
 
                 DeveloperLog.LogDebug("Done!");
@@ -432,11 +432,11 @@ namespace FenvoTro
         private DriverCommunication driverComm = null;
         private Boolean connected;
         private ThreadDetails[] worker;
-        private Int32 numberOfThreads;
-        private Thread disconnectThread;
+        private Int32 maxThread;
+        private Thread mainLoopThread;
         private Boolean stopped;
         private List<ProcessCreationCtx> processCreationCtxs;
-        private OperationContext callback;
+        private OperationContext channelCtx;
         private bool disposed = false;
     }
 }
