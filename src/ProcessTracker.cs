@@ -12,15 +12,15 @@ static class ProcessTracker
     public static bool IsActive = false;
 
     //  System Drive
-    public static string SystemDriveRoot = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar).ToLower() + "";
+    public static string SystemDriveRoot = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar).ToLower();
 
     //  Convenience System Paths
-    public static string DefaultLabel = @"SYSNATIVE";
-    public static string ScanModeText = @"SysWOW64";
-    public static string UnknownValueText = @"System32";
-    public static string SeparatorText = @"Windows";
-    public static string EmptyMarkerText = @"Program Files";
-    public static string ErrorPrefixText = @"Program Files (x86)";
+    public static string SysNativeFolderName = @"SYSNATIVE";
+    public static string SysWow64FolderName = @"SysWOW64";
+    public static string System32FolderName = @"System32";
+    public static string WindowsFolderName = @"Windows";
+    public static string ProgramFilesFolderName = @"Program Files";
+    public static string ProgramFilesX86FolderName = @"Program Files (x86)";
 
     //  Whitelist app file that is stored on disk
     public static string WhitelistPath = Paths.Settings;
@@ -34,10 +34,10 @@ static class ProcessTracker
     private static List<ProcessItem> _pList = new List<ProcessItem>();
 
     //  Current Working Directory
-    public static string EnvironmentVariableOne = Environment.CurrentDirectory;
+    public static string CurrentDirectoryPath = Environment.CurrentDirectory;
 
     //  Current User Temp Directory
-    public static string EnvironmentVariableTwo = Environment.GetEnvironmentVariable(@"TEMP");
+    public static string TempDirectoryPath = Environment.GetEnvironmentVariable(@"TEMP");
 
     //  Current User Local AppData Directory
     public static string LocalAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -46,8 +46,8 @@ static class ProcessTracker
     public static string[] TrustedFolders = new string[]
     {
         @"%SystemRoot%",
-        EnvironmentVariableOne,
-        EnvironmentVariableTwo,
+        CurrentDirectoryPath,
+        TempDirectoryPath,
         LocalAppDataPath
     };
 
@@ -213,7 +213,7 @@ static class ProcessTracker
                     pi.ProcessPath,
                     pi.ProcessHash,
                     pi.ProcessPublisher,
-                    (string)pi.CommandLine,
+                    pi.CommandLine,
                     pi.FileSize,
                     pi.ParentProcessID,
                     pi.ParentProcessName,
@@ -256,8 +256,8 @@ static class ProcessTracker
     }
 
     //  Check if file extension is ignored by default
-    #region public static bool IsExcludedProcess(string fileExtension)
-    public static bool IsExcludedProcess(string fileExtension)
+    #region public static bool IsExcludedExtension(string fileExtension)
+    public static bool IsExcludedExtension(string fileExtension)
     {
         foreach (string str in ignoreFileExtensionsWithPublisher)
         {
@@ -277,7 +277,7 @@ static class ProcessTracker
         {
             if (fileExtension.ToLower().Equals(str))
             {
-                if (!IsExcludedProcess(fileExtension) || IsPortableExecutable(processPath))
+                if (!IsExcludedExtension(fileExtension) || IsPortableExecutable(processPath))
                 {
                     return true;
                 }
@@ -333,8 +333,8 @@ static class ProcessTracker
     #endregion
 
     //  Check if Process name is ignored by default
-    #region public static bool IsBlockedFileName(string processName)
-    public static bool IsBlockedFileName(string processName)
+    #region public static bool IsWhitelistedProcessName(string processName)
+    public static bool IsWhitelistedProcessName(string processName)
     {
         foreach (string whitelistedProcessName in whitelistedProcessNameArray)
         {

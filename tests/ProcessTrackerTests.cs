@@ -87,10 +87,10 @@ namespace Security.Tests
             Assert.True(ProcessTracker.HasBlockedSuffix(@"c:\users\a\shortcut.lnk"));
             Assert.False(ProcessTracker.HasBlockedSuffix(@"c:\users\a\tool.exe"));
 
-            Assert.True(ProcessTracker.IsBlockedFileName("EXPLORER.EXE"));
-            Assert.True(ProcessTracker.IsBlockedFileName("svchost.exe"));
-            Assert.False(ProcessTracker.IsBlockedFileName("tool.exe"));
-            Assert.False(ProcessTracker.IsBlockedFileName("svchost"));
+            Assert.True(ProcessTracker.IsWhitelistedProcessName("EXPLORER.EXE"));
+            Assert.True(ProcessTracker.IsWhitelistedProcessName("svchost.exe"));
+            Assert.False(ProcessTracker.IsWhitelistedProcessName("tool.exe"));
+            Assert.False(ProcessTracker.IsWhitelistedProcessName("svchost"));
         }
     }
 }
