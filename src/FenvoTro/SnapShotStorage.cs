@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Globalization;
-using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace FenvoTro
 {
@@ -64,13 +62,10 @@ namespace FenvoTro
 					}
 				}
 			}
-			catch (SQLiteException sqlException)
+			catch (SQLiteException ex)
 			{
-				ProjectData.SetProjectError(sqlException);
-				SQLiteException ex = sqlException;
 				DeveloperLog.LogError("[DoesProcessExists] - " + ex.Message + " " + ex.StackTrace);
 				result = false;
-				ProjectData.ClearProjectError();
 			}
 			return result;
 		}
@@ -116,7 +111,7 @@ namespace FenvoTro
 						Storage.SetStringTypeCommandParameters(sQLiteCommand, "@PROCESS_HASH", item.ProcessHash);
 						Storage.SetStringTypeCommandParameters(sQLiteCommand, "@PROCESS_PUBLISHER", item.ProcessPublisher);
 						Storage.SetStringTypeCommandParameters(sQLiteCommand, "@COMMAND_LINE", item.CommandLine);
-						Storage.SetInt64TypeCommandParameters(sQLiteCommand, "@FILE_SIZE", checked((long)item.FileSize));
+						Storage.SetInt64TypeCommandParameters(sQLiteCommand, "@FILE_SIZE", item.FileSize);
 						Storage.SetStringTypeCommandParameters(sQLiteCommand, "@PARENT_PROCESS_NAME", item.ParentProcessName);
 						Storage.SetStringTypeCommandParameters(sQLiteCommand, "@PARENT_PROCESS_PATH", item.ParentProcessPath);
 						Storage.SetIntTypeCommandParameters(sQLiteCommand, "@USER_RESPONSE_ALLOW", item.UserManuallyAllowed);
@@ -131,13 +126,10 @@ namespace FenvoTro
 					}
 				}
 			}
-			catch (SQLiteException sqlException)
+			catch (SQLiteException ex)
 			{
-				ProjectData.SetProjectError(sqlException);
-				SQLiteException ex = sqlException;
 				DeveloperLog.LogError("[AddProcess] - " + ex.Message + " " + ex.StackTrace);
 				result = false;
-				ProjectData.ClearProjectError();
 			}
 			return result;
 		}
@@ -148,7 +140,7 @@ namespace FenvoTro
 				int result;
 				try
 				{
-					int num = Conversions.ToInteger("-3");
+					int scanResult = -3;
 					using (SQLiteConnection sQLiteConnection = Storage.GetConnection(this.dbFilePath))
 					{
 						using (SQLiteCommand sQLiteCommand = new SQLiteCommand(sQLiteConnection))
@@ -168,21 +160,18 @@ namespace FenvoTro
 								{
 									if (!sQLiteDataReader.IsDBNull(sQLiteDataReader.GetOrdinal("VT_VALIDATION_RESULT")))
 									{
-										num = sQLiteDataReader.GetInt32(sQLiteDataReader.GetOrdinal("VT_VALIDATION_RESULT"));
+										scanResult = sQLiteDataReader.GetInt32(sQLiteDataReader.GetOrdinal("VT_VALIDATION_RESULT"));
 									}
 								}
 							}
-							result = num;
+							result = scanResult;
 						}
 					}
 				}
-				catch (SQLiteException sqlException)
+				catch (SQLiteException ex)
 				{
-					ProjectData.SetProjectError(sqlException);
-					SQLiteException ex = sqlException;
 					DeveloperLog.LogError(" SQLException - [GetScanResult] - " + ex.Message + " " + ex.StackTrace);
 					result = 0;
-					ProjectData.ClearProjectError();
 				}
 				return result;
 			}
@@ -214,7 +203,7 @@ namespace FenvoTro
 							Storage.SetStringTypeCommandParameters(sQLiteCommand, "@PROCESS_PATH", item.ProcessPath);
 							Storage.SetStringTypeCommandParameters(sQLiteCommand, "@PROCESS_HASH", item.ProcessHash);
 							Storage.SetStringTypeCommandParameters(sQLiteCommand, "@PROCESS_PUBLISHER", item.ProcessPublisher);
-							Storage.SetInt64TypeCommandParameters(sQLiteCommand, "@FILE_SIZE", (long)item.FileSize);
+							Storage.SetInt64TypeCommandParameters(sQLiteCommand, "@FILE_SIZE", item.FileSize);
 							Storage.SetIntTypeCommandParameters(sQLiteCommand, "@VT_VALIDATION_RESULT", item.ScanResult);
 							Storage.SetIntTypeCommandParameters(sQLiteCommand, "@VT_THREATS_DETECTED", item.VTThreatsDetected);
 							Storage.SetIntTypeCommandParameters(sQLiteCommand, "@VT_ENGINE_COUNT", item.VTEngineCount);
@@ -224,13 +213,10 @@ namespace FenvoTro
 						}
 					}
 				}
-				catch (SQLiteException sqlException)
+				catch (SQLiteException ex)
 				{
-					ProjectData.SetProjectError(sqlException);
-					SQLiteException ex = sqlException;
 					DeveloperLog.LogError("[UpdateScanResult] - " + ex.Message + " " + ex.StackTrace);
 					result = null;
-					ProjectData.ClearProjectError();
 				}
 				return result;
 			}
@@ -268,13 +254,10 @@ namespace FenvoTro
 						}
 					}
 				}
-				catch (SQLiteException sqlException)
+				catch (SQLiteException ex)
 				{
-					ProjectData.SetProjectError(sqlException);
-					SQLiteException ex = sqlException;
 					DeveloperLog.LogError("[SetScanResultsToMinusOne] - " + ex.Message + " " + ex.StackTrace);
 					result = null;
-					ProjectData.ClearProjectError();
 				}
 				return result;
 			}
@@ -299,10 +282,10 @@ namespace FenvoTro
 							{
 								while (sQLiteDataReader.Read())
 								{
-									DateTime now = DateTime.Now;
+									DateTime scanDate = DateTime.Now;
 									if (!sQLiteDataReader.IsDBNull(sQLiteDataReader.GetOrdinal("ScanDate")))
 									{
-										now = Convert.ToDateTime(sQLiteDataReader.GetDateTime(sQLiteDataReader.GetOrdinal("ScanDate")), CultureInfo.InvariantCulture.DateTimeFormat);
+										scanDate = sQLiteDataReader.GetDateTime(sQLiteDataReader.GetOrdinal("ScanDate"));
 									}
 									string user = string.Empty;
 									if (!sQLiteDataReader.IsDBNull(sQLiteDataReader.GetOrdinal("User")))
@@ -377,7 +360,7 @@ namespace FenvoTro
 									DateTime vTScanDate = DateTime.Now;
 									if (!sQLiteDataReader.IsDBNull(sQLiteDataReader.GetOrdinal("VT_SCAN_DATE")))
 									{
-										vTScanDate = Convert.ToDateTime(sQLiteDataReader.GetDateTime(sQLiteDataReader.GetOrdinal("VT_SCAN_DATE")), CultureInfo.InvariantCulture.DateTimeFormat);
+										vTScanDate = sQLiteDataReader.GetDateTime(sQLiteDataReader.GetOrdinal("VT_SCAN_DATE"));
 									}
 									int vTThreatsDetected = 0;
 									if (!sQLiteDataReader.IsDBNull(sQLiteDataReader.GetOrdinal("VT_THREATS_DETECTED")))
@@ -397,22 +380,19 @@ namespace FenvoTro
 									double voodooAiComposite = 0.0;
 									if (!sQLiteDataReader.IsDBNull(sQLiteDataReader.GetOrdinal("VOODOO_AI_COMPOSITE")))
 									{
-										voodooAiComposite = Convert.ToDouble(sQLiteDataReader.GetDouble(sQLiteDataReader.GetOrdinal("VOODOO_AI_COMPOSITE")), CultureInfo.InvariantCulture.NumberFormat);
+										voodooAiComposite = sQLiteDataReader.GetDouble(sQLiteDataReader.GetOrdinal("VOODOO_AI_COMPOSITE"));
 									}
-									list.Add(new ProcessItem(now, user, action, fileType, 0u, processName, processPath, processHash, processPublisher, commandLine, (ulong)fileSize, 0u, parentProcessName, parentProcessPath, userManuallyAllowed, userFalsePositive, scanResult, vTScanDate, vTThreatsDetected, vTEngineCount, vTFalsePositives, voodooAiComposite));
+									list.Add(new ProcessItem(scanDate, user, action, fileType, 0u, processName, processPath, processHash, processPublisher, commandLine, (ulong)fileSize, 0u, parentProcessName, parentProcessPath, userManuallyAllowed, userFalsePositive, scanResult, vTScanDate, vTThreatsDetected, vTEngineCount, vTFalsePositives, voodooAiComposite));
 								}
 							}
 						}
 					}
 					result = list;
 				}
-				catch (SQLiteException sqlException)
+				catch (SQLiteException ex)
 				{
-					ProjectData.SetProjectError(sqlException);
-					SQLiteException ex = sqlException;
 					DeveloperLog.LogError("[GetAllProcess] - " + ex.Message + " " + ex.StackTrace);
 					result = null;
-					ProjectData.ClearProjectError();
 				}
 				return result;
 			}
@@ -460,13 +440,10 @@ namespace FenvoTro
 						}
 					}
 				}
-				catch (SQLiteException sqlException)
+				catch (SQLiteException ex)
 				{
-					ProjectData.SetProjectError(sqlException);
-					SQLiteException ex = sqlException;
 					DeveloperLog.LogError("SQLException - [GetAllProcessesTable] - " + ex.Message + " " + ex.StackTrace);
 					result = null;
-					ProjectData.ClearProjectError();
 				}
 				return result;
 			}
@@ -491,12 +468,9 @@ namespace FenvoTro
 					}
 				}
 			}
-			catch (SQLiteException sqlException)
+			catch (SQLiteException ex)
 			{
-				ProjectData.SetProjectError(sqlException);
-				SQLiteException ex = sqlException;
 				DeveloperLog.LogError("[RemoveProcess] - " + ex.Message + " " + ex.StackTrace);
-				ProjectData.ClearProjectError();
 			}
 		}
 		public void ClearAll()
@@ -515,12 +489,9 @@ namespace FenvoTro
 					}
 				}
 			}
-			catch (SQLiteException sqlException)
+			catch (SQLiteException ex)
 			{
-				ProjectData.SetProjectError(sqlException);
-				SQLiteException ex = sqlException;
 				DeveloperLog.LogError("[ClearAll] - " + ex.Message + " " + ex.StackTrace);
-				ProjectData.ClearProjectError();
 			}
 		}
 	}

@@ -152,7 +152,7 @@ namespace FenvoTro
                             var eventTime = DateTime.Now;
                             if (!reader.IsDBNull(reader.GetOrdinal("EventTime")))
                             {
-                                eventTime = Convert.ToDateTime(reader.GetDateTime(reader.GetOrdinal("EventTime")), CultureInfo.InvariantCulture.DateTimeFormat);
+                                eventTime = reader.GetDateTime(reader.GetOrdinal("EventTime"));
                             }
 
                             var actionType = string.Empty;
@@ -203,7 +203,7 @@ namespace FenvoTro
                                 arguments = reader.GetString(reader.GetOrdinal("CommandLineArguments"));
                             }
 
-                            var fileSize = (long)0;
+                            var fileSize = 0L;
                             if (!reader.IsDBNull(reader.GetOrdinal("FileSize")))
                             {
                                 fileSize = reader.GetInt64(reader.GetOrdinal("FileSize"));
@@ -242,7 +242,7 @@ namespace FenvoTro
                             var voodooAiComposite = 0.0;
                             if (!reader.IsDBNull(reader.GetOrdinal("VoodooAiComposite")))
                             {
-                                voodooAiComposite = Convert.ToDouble(reader.GetDouble(reader.GetOrdinal("VoodooAiComposite")), CultureInfo.InvariantCulture.NumberFormat);
+                                voodooAiComposite = reader.GetDouble(reader.GetOrdinal("VoodooAiComposite"));
                             }
 
                             var whiteListResult = 0;

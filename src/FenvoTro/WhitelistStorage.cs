@@ -387,7 +387,7 @@ namespace FenvoTro
         {
             try
             {
-                var accounts = new List<ProcessItem>();
+                var processes = new List<ProcessItem>();
                 using (var connection = Storage.GetConnection(_databaseFilePath))
                 {
                     using (var sqLiteCommand = new SQLiteCommand(connection))
@@ -403,7 +403,7 @@ namespace FenvoTro
                                 var date = DateTime.Now;
                                 if (!reader.IsDBNull(reader.GetOrdinal(Constants.WhitelistTableDateColumnName)))
                                 {
-                                    date = Convert.ToDateTime(reader.GetDateTime(reader.GetOrdinal(Constants.WhitelistTableDateColumnName)), CultureInfo.InvariantCulture.DateTimeFormat);
+                                    date = reader.GetDateTime(reader.GetOrdinal(Constants.WhitelistTableDateColumnName));
                                 }
 
                                 string action = string.Empty;
@@ -493,7 +493,7 @@ namespace FenvoTro
                                 double voodooAiComposite = 0;
                                 if (!reader.IsDBNull(reader.GetOrdinal(Constants.WhitelistTableVoodooAiCompositeColumnName)))
                                 {
-                                    voodooAiComposite = Convert.ToDouble(reader.GetDouble(reader.GetOrdinal(Constants.WhitelistTableVoodooAiCompositeColumnName)), CultureInfo.InvariantCulture.NumberFormat);
+                                    voodooAiComposite = reader.GetDouble(reader.GetOrdinal(Constants.WhitelistTableVoodooAiCompositeColumnName));
                                 }
 
                                 int whitelistCloudResult = 0;
@@ -538,13 +538,13 @@ namespace FenvoTro
                                     userVulnerableApp = reader.GetInt32(reader.GetOrdinal(Constants.WhitelistTableUserVulnerableAppColumnName));
                                 }
 
-                                accounts.Add(new ProcessItem(date, user, action, fileType, 0, processName, path, hash, publisher, cmd, fileSize, 0, parentName, parentPath, userManuallyAllowed, userFalsePositive, scanResult, voodooAiComposite, whitelistCloudResult, firewallStatus, applicationName, webApp, userWebApp, vulnerableApp, userVulnerableApp));
+                                processes.Add(new ProcessItem(date, user, action, fileType, 0, processName, path, hash, publisher, cmd, fileSize, 0, parentName, parentPath, userManuallyAllowed, userFalsePositive, scanResult, voodooAiComposite, whitelistCloudResult, firewallStatus, applicationName, webApp, userWebApp, vulnerableApp, userVulnerableApp));
                             }
                         }
                     }
                 }
 
-                return accounts;
+                return processes;
             }
             catch (SQLiteException ex)
             {
@@ -560,21 +560,21 @@ namespace FenvoTro
             try
             {
 
-                using (DataTable accounts = new DataTable())
+                using (DataTable processesTable = new DataTable())
                 {
-                    accounts.Columns.Add(Constants.WhitelistTableDateColumnName, typeof(DateTime));
-                    accounts.Columns.Add(Constants.WhitelistTableActionColumnName);
-                    accounts.Columns.Add(Constants.WhitelistTableUserColumnName);
-                    accounts.Columns.Add(Constants.WhitelistTableScanResultColumnName);
-                    accounts.Columns.Add(Constants.WhitelistTableProcessNameColumnName);
-                    accounts.Columns.Add(Constants.WhitelistTableProcessHashColumnName);
-                    accounts.Columns.Add(Constants.WhitelistTableProcessPathColumnName);
-                    accounts.Columns.Add(Constants.WhitelistTableParentProcessPathColumnName);
-                    accounts.Columns.Add(Constants.WhitelistTableUserFalsePositiveColumnName);
-                    accounts.Columns.Add(Constants.WhitelistTableUserManuallyAllowedColumnName);
-                    accounts.Columns.Add(Constants.WhitelistTableFileTypeColumnName);
-                    accounts.Columns.Add(Constants.WhitelistTableFileSizeColumnName);
-                    accounts.Columns.Add(Constants.WhitelistTableProcessPublisherColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableDateColumnName, typeof(DateTime));
+                    processesTable.Columns.Add(Constants.WhitelistTableActionColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableUserColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableScanResultColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableProcessNameColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableProcessHashColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableProcessPathColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableParentProcessPathColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableUserFalsePositiveColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableUserManuallyAllowedColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableFileTypeColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableFileSizeColumnName);
+                    processesTable.Columns.Add(Constants.WhitelistTableProcessPublisherColumnName);
 
                     using (var connection = Storage.GetConnection(_databaseFilePath))
                     {
@@ -585,11 +585,11 @@ namespace FenvoTro
                                 Constants.WhitelistTableName);
                             using (var sqLiteAdapter = new SQLiteDataAdapter(sqLiteCommand))
                             {
-                                sqLiteAdapter.Fill(accounts);
+                                sqLiteAdapter.Fill(processesTable);
                             }
                         }
 
-                        whitelistTable = accounts;
+                        whitelistTable = processesTable;
                     }
                 }
             }
@@ -690,7 +690,7 @@ namespace FenvoTro
         }
 
         /// <summary>
-        /// Selects form the local database to report how many processes are in queue for being analyzed on the backend
+        /// Selects from the local database to report how many processes are in queue for being analyzed on the backend
         /// </summary>
         public Int32 GetAnalyzingItemsCount()
         {
@@ -717,14 +717,12 @@ namespace FenvoTro
             catch (SQLiteException ex)
             {
                 DeveloperLog.LogError("ERROR: " + ex.Message + "\r\n" + ex.StackTrace);
-                Int32 result = 0;
-
-                return result;
+                return 0;
             }
         }
 
         /// <summary>
-        /// Selects form the local database to report how many processes are detected to be bad or as a potential threat
+        /// Selects from the local database to report how many processes are detected to be bad or as a potential threat
         /// </summary>
         public Int32 GetNotSafeItemsCount()
         {
@@ -752,9 +750,7 @@ namespace FenvoTro
             catch (SQLiteException ex)
             {
                 DeveloperLog.LogError("ERROR: " + ex.Message + "\r\n" + ex.StackTrace);
-                Int32 result = 0;
-
-                return result;
+                return 0;
             }
         }
 
