@@ -21,7 +21,7 @@ namespace FenvoTro
             //if running as service logfile/config file will have Service suffix
             if (processName.Contains("Service"))
             {
-                processName = processName.Substring(0, processName.IndexOf("Service")); ;
+                processName = processName.Substring(0, processName.IndexOf("Service"));
             }
 
             configFilePath = Path.Combine(LOG_CONF_DIR, String.Format("{0}.log.conf", processName));

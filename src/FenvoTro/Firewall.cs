@@ -27,7 +27,7 @@ namespace FenvoTro
 
                 bool RuleFoundBlock = false;
 
-                INetFwPolicy2 firewallPolicy  = (INetFwPolicy2)Interaction.CreateObject("HNetCfg.FwPolicy2");
+                INetFwPolicy2 firewallPolicy = (INetFwPolicy2)Interaction.CreateObject("HNetCfg.FwPolicy2");
                 string ruleName = @"BrasaVik Automatic Blocking Rule " + processPath;
                 NET_FW_PROFILE_TYPE2_ profile = NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_ALL;
                 ProtocolType protocol = ProtocolType.Any;
@@ -106,7 +106,6 @@ namespace FenvoTro
             try
             {
                 INetFwPolicy2 firewallPolicy = (INetFwPolicy2)Interaction.CreateObject("HNetCfg.FwPolicy2");
-                string ruleName = @"BrasaVik Automatic Blocking Rule " + processPath;
                 NET_FW_PROFILE_TYPE2_ profile = NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_ALL;
                 ProtocolType protocol = ProtocolType.Any;
 

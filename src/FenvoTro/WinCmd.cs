@@ -68,7 +68,7 @@ namespace FenvoTro
                 }
                 if (match.Groups["process"].Success)
                 {
-                    this._Process = (WinPath)match.Groups["process"].Value.Trim(new char[] { Convert.ToChar(@"""") });
+                    this._Process = (WinPath)match.Groups["process"].Value.Trim('"');
                 }
                 if (match.Groups["args"].Success)
                 {

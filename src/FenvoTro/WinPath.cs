@@ -7,7 +7,7 @@ namespace FenvoTro
     public class WinPath
     {
         private string _Path = null;
-        private bool _IsNetworkDrive = false;
+        private bool _IsNetworkPath = false;
 
         private WinPath(string p)
         {
@@ -18,11 +18,11 @@ namespace FenvoTro
         {
             get
             {
-                return this._IsNetworkDrive;
+                return this._IsNetworkPath;
             }
             private set
             {
-                this._IsNetworkDrive = value;
+                this._IsNetworkPath = value;
             }
         }
 
@@ -33,12 +33,12 @@ namespace FenvoTro
 
         public static explicit operator WinPath(string p)
         {
-            WinPath resultWithParse = null;
+            WinPath result = null;
             try
             {
-                bool resultLocalDrive = true;
+                bool isLocalDrive = true;
 
-                p = p.Trim(new char[] { @""""[0] });
+                p = p.Trim('"');
 
                 if (p.StartsWith(@"\\?\"))
                 {
@@ -53,7 +53,7 @@ namespace FenvoTro
                 if (p.ToUpperInvariant().StartsWith(@"UNC\"))
                 {
                     p = @"\\" + p.Substring(@"UNC\".Length);
-                    resultLocalDrive = false;
+                    isLocalDrive = false;
                 }
                 else
                 {
@@ -89,14 +89,14 @@ namespace FenvoTro
                     }
                     p = Regex.Replace(p, @"/", @"\", RegexOptions.IgnoreCase);
                 }
-                resultWithParse = new WinPath(p.ToLowerInvariant()) { IsNetworkPath = !resultLocalDrive };
+                result = new WinPath(p.ToLowerInvariant()) { IsNetworkPath = !isLocalDrive };
             }
             catch (Exception ex)
             {
                 DeveloperLog.LogError(@"Path.Parse: " + ex.Message + @", " + ex.StackTrace);
-                resultWithParse = null;
+                result = null;
             }
-            return resultWithParse;
+            return result;
         }
 
         public override string ToString()
