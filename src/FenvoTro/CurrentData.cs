@@ -9,32 +9,32 @@ namespace FenvoTro {
     /// must serialize access themselves.
     /// </summary>
     internal sealed class CurrentData {
-        private static List<ProcessItem> SnapShotItems = new List<ProcessItem>();
+        private static List<ProcessItem> WhiteListItems = new List<ProcessItem>();
 
         /// <summary>
         /// Returns a read-only view over the live list, so later resets or adds show through it.
         /// </summary>
         public static ReadOnlyCollection<ProcessItem> WhiteListedItems {
-            get { return SnapShotItems.AsReadOnly(); }
+            get { return WhiteListItems.AsReadOnly(); }
         }
 
         public static void ResetWhiteListItems(IList<ProcessItem> newItems) {
             // Clear runs before AddRange, so passing WhiteListedItems itself empties the list, and
             // readers between the two calls see an empty list.
-            SnapShotItems.Clear();
-            SnapShotItems.AddRange(newItems);
+            WhiteListItems.Clear();
+            WhiteListItems.AddRange(newItems);
         }
 
         public static void AddToWhiteListItems(ProcessItem newItem) {
             // This is a linear duplicate check using ProcessItem.Equals, so each add costs time
             // proportional to the list size.
-            foreach (var item in SnapShotItems) {
+            foreach (var item in WhiteListItems) {
                 if (item.Equals(newItem)) {
                     return;
                 }
             }
 
-            SnapShotItems.Add(newItem);
+            WhiteListItems.Add(newItem);
         }
     }
 }

@@ -303,7 +303,6 @@ namespace FenvoTro
         public void Disconnect()
         {
             Int32 i = 0;
-            Int32 max = 0;
 
             try
             {
@@ -330,8 +329,7 @@ namespace FenvoTro
                 }
 
                 /* Wait for all threads to complete */
-                max = maxThread;
-                for (i = 0; i <= max; i++)
+                for (i = 0; i <= maxThread; i++)
                 {
                     if (worker[i].Used)
                     {
